@@ -268,7 +268,7 @@ namespace Jalvivex.Workflows
         /// </summary>
         public async Task<IWorkflowTaskTriggerBase> AddTriggerAsync(IWorkflowTaskTriggerBase trigger)
         {
-            return (IWorkflowTaskTriggerBase)await Task.AddParentAsync(trigger);
+            return (IWorkflowTaskTriggerBase)await Task.AddParentAsync((IWorkflowTaskBase)trigger);
         }
 
         /// <summary>
@@ -276,7 +276,7 @@ namespace Jalvivex.Workflows
         /// </summary>
         public async Task<IWorkflowTaskTriggerBase> RemoveTriggerAsync(IWorkflowTaskTriggerBase trigger)
         {
-            return (IWorkflowTaskTriggerBase)await Task.RemoveParentAsync(trigger);
+            return (IWorkflowTaskTriggerBase)await Task.RemoveParentAsync((IWorkflowTaskBase)trigger);
         }
 
         /// <summary>

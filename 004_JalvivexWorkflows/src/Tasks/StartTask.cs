@@ -8,6 +8,7 @@ using Jalvivex.Workflows.Contracts.Attributes;
 using Jalvivex.Workflows.Contracts.Enums;
 using Jalvivex.Workflows.Contracts.Events;
 using Jalvivex.Workflows.Contracts.Triggers;
+using Constants = Jalvivex.Workflows.Contracts.Constants;
 using Jalvivex.Workflows.Services;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -236,7 +237,7 @@ namespace Jalvivex.Workflows.Tasks
                 case WorkflowTriggerStrategy.WaitForCompletion:
                 // These two share the queueing path: a caller waits for the lock and is never
                 // skipped.
-                case WorkflowTriggerStrategy.SkipWhenRunning:
+                case WorkflowTriggerStrategy.Default:
                     await _executionLock.WaitAsync();
                     try
                     {
