@@ -48,7 +48,7 @@ namespace Jalvivex.Workflows.Tasks
         /// <returns>the scoped context</returns>
         protected override async Task<IWorkflowDataContext> DoScopedAsync(IWorkflowDataContext context)
         {
-            var expressionValue = ResolveExpression<Object>(foldVariables: true);
+            var expressionValue = ResolveExpression<Object>(true);
             var fullPath = GetPersistenceStateFile(context);
 
             // A fresh object equals nothing else, so a missing or unreadable file counts as a

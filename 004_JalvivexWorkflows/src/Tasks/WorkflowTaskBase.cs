@@ -721,7 +721,7 @@ namespace Jalvivex.Workflows.Tasks
 
         protected object GetPreviousTaskOutput(IWorkflowDataContext context) => For(context).GetPreviousTaskOutput();
 
-        protected void SetOutput<T>(IWorkflowDataContext context, T value, bool setCustomVariable = true) =>
+        protected void SetOutput<T>(IWorkflowDataContext context, T value, bool setCustomVariable) =>
             For(context).SetOutput(value, setCustomVariable);
 
         protected void SetOutput(IWorkflowDataContext context, object value, bool setCustomVariable = true,
@@ -759,12 +759,17 @@ namespace Jalvivex.Workflows.Tasks
 
         protected Workflow GetWorkflow(IWorkflowDataContext context) => context?.Workflow as Workflow;
 
+        protected Guid GetWorkflowId(IWorkflowDataContext context) => context?.Workflow?.Id ?? Guid.Empty;
+
         /// <summary>
         /// Evaluates a setting against the data context of the current run; see
         /// <see cref="Resolve(string, IWorkflowDataContext, bool, bool)" />.
         /// </summary>
         protected object Resolve(string expression, bool mergeGlobalScope = true, bool isVerbatimString = true) =>
             Resolve(expression, _currentContext, mergeGlobalScope, isVerbatimString);
+
+        /// <summary>Evaluates a setting to text.</summary>
+        protected string Resolve(string expression, bool mergeGlobalScope) => Resolve<string>(expression, mergeGlobalScope);
 
         protected T Resolve<T>(string expression, bool mergeGlobalScope = true, bool isVerbatimString = true) =>
             Resolve<T>(expression, _currentContext, mergeGlobalScope, isVerbatimString);

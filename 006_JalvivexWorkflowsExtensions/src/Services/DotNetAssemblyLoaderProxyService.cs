@@ -29,7 +29,7 @@ namespace Jalvivex.Workflows.Extensions.Services
         private bool _isDisposed;
 
         public DotNetAssemblyLoaderProxyService(
-                                 ILoggerFactory loggerFactory) : base()
+                                 ILoggerFactory loggerFactory = null) : base()
         {
             _hintPaths = new ConcurrentBag<string>();
             _assemblyFileCache = new ConcurrentDictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);

@@ -47,9 +47,10 @@ namespace Jalvivex.Workflows.Extensions.Services
             var installDirectories = new List<string>();
 
             var packageId = packageName;
-            // nuget.config is looked up from the application directory, so which feeds are enabled
-            // depends on the deployed files, not the working directory.
-            var settings = Settings.LoadDefaultSettings(AppContext.BaseDirectory, "nuget.config");
+            // nuget.config files are looked up from the application directory upwards, then the
+            // user's and the machine's NuGet configuration, so which feeds are enabled depends on
+            // the deployed files and the machine, not the working directory.
+            var settings = Settings.LoadDefaultSettings(AppContext.BaseDirectory);
 
             var repositories = new PackageSourceProvider(settings)
                 .LoadPackageSources()
@@ -207,7 +208,7 @@ namespace Jalvivex.Workflows.Extensions.Services
 
         public async Task<IEnumerable<object>> SearchForPackagesAsync(string id, string source = null, CancellationToken cancellationToken = default)
         {
-            var packageSettings = Settings.LoadDefaultSettings(AppContext.BaseDirectory, "nuget.config");
+            var packageSettings = Settings.LoadDefaultSettings(AppContext.BaseDirectory);
 
             var packageSourceProvider = new PackageSourceProvider(packageSettings);
 

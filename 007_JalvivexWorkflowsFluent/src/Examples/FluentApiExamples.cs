@@ -159,8 +159,8 @@ namespace Jalvivex.Workflows.Fluent.Examples
             // IgnoreErrors, so a failed write does not stop the closing Print.
             var workflow = FluentWorkflow.Create("Resilient Workflow", _loggerFactory)
                 .TriggerOnce()
-                .ReadFile("important.txt", into: "data", name: "Critical Read")
-                .Retry(TimeSpan.FromSeconds(2), attempts: 5)
+                .ReadFile("important.txt", outputVariable: "data", name: "Critical Read")
+                .Retry(TimeSpan.FromSeconds(2), maxRetries: 5)
                 .Then
                 .WriteFile("log.txt", name: "Optional Log").IgnoreErrors()
                 .Then
@@ -297,7 +297,7 @@ namespace Jalvivex.Workflows.Fluent.Examples
                 .WithTags("ETL", "Customers", "Production")
                 .TriggerOnSchedule("0 0 3 * * ?", "Nightly ETL")
                 .Group("Extract", g => g
-                    .ReadFile("customers.csv", into: "rawData", name: "Read CSV")
+                    .ReadFile("customers.csv", outputVariable: "rawData", name: "Read CSV")
                         .Retry(TimeSpan.FromSeconds(5), 3))
                 .Group("Transform", g => g
                     .Async("Parallel Transform")
@@ -307,7 +307,7 @@ namespace Jalvivex.Workflows.Fluent.Examples
                     )
                     .Synchronize("Await transforms"))
                 .Group("Load", g => g
-                    .WriteFile("customers_out.csv", from: "upper", name: "Write Result")
+                    .WriteFile("customers_out.csv", inputVariable: "upper", name: "Write Result")
                     .Then
                     .Print("ETL complete ✓", ConsoleColor.Green))
                 .Build().StartAsync();
