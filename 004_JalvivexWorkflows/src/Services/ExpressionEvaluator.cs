@@ -116,7 +116,7 @@ namespace Jalvivex.Workflows.Services
         private static void AddVariables(IDictionary<string, object> variables, IWorkflowDataContext context, string prefix)
         {
             foreach (var (name, value) in context.GetAll())
-                if (SyntaxFacts.IsValidIdentifier(name) && !name.StartsWith("_global") && !name.StartsWith("_parent")
+                if (SyntaxFacts.IsValidIdentifier(name) && !name.StartsWith(Workflow.GlobalVariableKey) && !name.StartsWith(Workflow.ParentScopeVariableKey)
                     && SyntaxFacts.GetKeywordKind(name) == SyntaxKind.None)
                     variables.TryAdd(prefix + name, value);
         }
