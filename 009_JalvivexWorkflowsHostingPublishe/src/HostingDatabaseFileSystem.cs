@@ -43,14 +43,14 @@ public sealed class HostingDatabaseFileSystem : IConfigurableVirtualFileSystem, 
 
     public HostingDatabaseFileSystem()
     {
-        _server = new VirtualFileSystemOption("server", "Server", VirtualFileSystemOptionType.String)
+        _server = new VirtualFileSystemOption("server", "Server", VirtualFileSystemOptionType.Text)
         {
             Group = GroupDatabase,
             IsRequired = true,
             IsPersisted = true,
             Description = "SQL Server instance hosting the JALVIVEX Workflows database, e.g. 'myserver' or 'myserver\\instance,1433'."
         };
-        _database = new VirtualFileSystemOption("database", GroupDatabase, VirtualFileSystemOptionType.String)
+        _database = new VirtualFileSystemOption("database", GroupDatabase, VirtualFileSystemOptionType.Text)
         {
             Group = GroupDatabase,
             IsRequired = true,
@@ -64,7 +64,7 @@ public sealed class HostingDatabaseFileSystem : IConfigurableVirtualFileSystem, 
             Choices = [AuthenticationWindows, AuthenticationSql],
             Value = AuthenticationWindows
         };
-        _userName = new VirtualFileSystemOption("userName", "User name", VirtualFileSystemOptionType.String)
+        _userName = new VirtualFileSystemOption("userName", "User name", VirtualFileSystemOptionType.Text)
         {
             Group = GroupDatabase,
             IsPersisted = true
@@ -90,20 +90,20 @@ public sealed class HostingDatabaseFileSystem : IConfigurableVirtualFileSystem, 
             Value = nameof(ScheduleBehavior.Single),
             Description = "Single: run once. Multiple: may run on several nodes. Repeating: re-queued after each run. Cron: run on a cron schedule."
         };
-        _cronExpression = new VirtualFileSystemOption("cronExpression", "Cron expression", VirtualFileSystemOptionType.String)
+        _cronExpression = new VirtualFileSystemOption("cronExpression", "Cron expression", VirtualFileSystemOptionType.Text)
         {
             Group = GroupExecution,
             IsPersisted = true,
             Description = "e.g. '0 */5 * * * *' (only used for schedule 'Cron')."
         };
-        _maxRetries = new VirtualFileSystemOption("maxRetries", "Max. retries", VirtualFileSystemOptionType.Number)
+        _maxRetries = new VirtualFileSystemOption("maxRetries", "Max. retries", VirtualFileSystemOptionType.Integer)
         {
             Group = GroupExecution,
             IsPersisted = true,
             Value = "0",
             Description = "Number of automatic re-runs after an error (0 = none)."
         };
-        _tags = new VirtualFileSystemOption("tags", "Required node tags", VirtualFileSystemOptionType.String)
+        _tags = new VirtualFileSystemOption("tags", "Required node tags", VirtualFileSystemOptionType.Text)
         {
             Group = GroupExecution,
             IsPersisted = true,
@@ -328,11 +328,11 @@ public sealed class HostingDatabaseFileSystem : IConfigurableVirtualFileSystem, 
             {
                 Id = x.Id,
                 Name = x.Name,
-                Type = x.Type.ToString(),
+                Type = x.ComponentType.ToString(),
                 Role = x.Role?.ToString(),
                 HostName = x.HostName,
                 IsOnline = x.LastHealthCheck >= onlineSince,
-                PerformanceScore = x.PerformanceScore,
+                PerformanceScore = x.Score,
                 Tags = x.Tags,
                 LastHealthCheck = x.LastHealthCheck
             }).ToList();
@@ -346,9 +346,9 @@ public sealed class HostingDatabaseFileSystem : IConfigurableVirtualFileSystem, 
 
         return action switch
         {
-            HostedWorkflowAction.Activate => !ExecutingStates.Contains(status) && status != WorkflowStatus.New,
-            HostedWorkflowAction.Cancel => ExecutingStates.Contains(status),
-            HostedWorkflowAction.Restart => status == WorkflowStatus.New || status == WorkflowStatus.Cancelling || ErrorStates.Contains(status),
+            HostedWorkflowAction.Start => !ExecutingStates.Contains(status) && status != WorkflowStatus.New,
+            HostedWorkflowAction.Stop => ExecutingStates.Contains(status),
+            HostedWorkflowAction.Pause => status == WorkflowStatus.New || status == WorkflowStatus.Cancelling || ErrorStates.Contains(status),
             HostedWorkflowAction.Delete => !ExecutingStates.Contains(status),
             _ => false
         };
@@ -365,13 +365,13 @@ public sealed class HostingDatabaseFileSystem : IConfigurableVirtualFileSystem, 
         var repository = CreateRepository();
         switch (action)
         {
-            case HostedWorkflowAction.Activate:
+            case HostedWorkflowAction.Start:
                 repository.SetStatus(workflow.Id, WorkflowStatus.New);
                 break;
-            case HostedWorkflowAction.Cancel:
+            case HostedWorkflowAction.Stop:
                 repository.SetStatus(workflow.Id, WorkflowStatus.Cancelling);
                 break;
-            case HostedWorkflowAction.Restart:
+            case HostedWorkflowAction.Pause:
                 repository.SetStatus(workflow.Id, WorkflowStatus.Paused);
                 break;
             case HostedWorkflowAction.Delete:

@@ -147,7 +147,7 @@ sealed class HostingDatabaseRepository
     // ------------------------------------------------------------------ //
 
     /// <summary>
-    /// Sets the status. Setting it back to Pending is a retry: it clears
+    /// Sets the status. Setting it back to New is a retry: it clears
     /// whatever an earlier attempt left behind — the error and who was
     /// working it — and puts it back in the queue.
     /// </summary>
@@ -156,10 +156,10 @@ sealed class HostingDatabaseRepository
         using SqlConnection connection = Open();
 
         using SqlCommand command = connection.CreateCommand();
-        // Only a move back to Pending also clears the error, the claiming nodes and the current
+        // Only a move back to New also clears the error, the claiming nodes and the current
         // task, and stamps LastHealthCheck. Any other status changes just Status and ModifiedOn.
         // LastTask and RetryCount stay as they are in both cases.
-        command.CommandText = status == WorkflowStatus.Pending
+        command.CommandText = status == WorkflowStatus.New
             ? """
                 UPDATE [Workflows] SET [Status] = @Status, [Error] = NULL, [Orchestrator] = NULL, [Executor] = NULL,
                        [CurrentTask] = NULL, [LastHealthCheck] = @Now, [ModifiedOn] = @Now

@@ -326,7 +326,8 @@ namespace Jalvivex.Workflows.Contracts.Services
         /// FileSystem and Default share the value 0, so they compare equal, and converting 0 to its
         /// name gives one of the two without saying which.
         /// </summary>
-        FileSystem = 0
+        FileSystem = 0,
+        Service = 2
     }
 }
 

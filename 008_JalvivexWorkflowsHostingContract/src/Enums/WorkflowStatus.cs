@@ -21,5 +21,18 @@ public enum WorkflowStatus
     Testing = 13,
     UpgradeError = 14,
     ExecutorStartupError = 15,
-    LoadError = 16
+    LoadError = 16,
+    InActivation = 17,
+    Active = 18,
+    ReInitiated = 19,
+    InIdle = 20,
+    UpgradeAvailable = 21,
+    Forcing = 22,
+    ForceCancelling = 23,
+    Cancelling = 24,
+    FaultedByError = 25,
+    ForceCancelledByError = 26,
+    ForcedByError = 27,
+    PerformanceEvaluationFailed = 28,
+    HealthCheckFailed = 29
 }

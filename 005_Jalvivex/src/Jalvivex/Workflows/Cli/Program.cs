@@ -9,6 +9,7 @@ using Jalvivex.Workflows.Extensions.Services;
 using Microsoft.Extensions.Logging;
 using Serilog;
 using Serilog.Extensions.Logging;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace Jalvivex.Workflows.Cli;
 
