@@ -23,7 +23,16 @@ namespace Jalvivex.Workflows.Fluent
         /// parent when nothing has been added yet), so later steps nest under it. Reading Then
         /// twice gives two independent builders.
         /// </summary>
-        public FluentWorkflowTaskBuilder Then => new FluentWorkflowTaskBuilder(_workflowBuilder, _settings, GetTask());
+        public FluentWorkflowTaskBuilder Then => new FluentWorkflowTaskBuilder(_workflowBuilder, _settings, ContinuationOf(GetTask()));
+
+        /// <summary>
+        /// A condition or scope task runs only its branch slots, so the step after it is added
+        /// beside it, to its parent, which runs it once the condition or scope has finished.
+        /// </summary>
+        private static IWorkflowTaskBase ContinuationOf(IWorkflowTaskBase task) =>
+            task is ConditionQueryTask or TransactionScopeTaskBase && task is WorkflowTaskBase { Parents.Count: > 0 } branching
+                ? branching.Parents[0]
+                : task;
 
         internal FluentWorkflowTaskBuilder(FluentWorkflowBuilder workflowBuilder, FluentWorkflowSettings settings,
             IWorkflowTaskBase parentTask)

@@ -206,8 +206,10 @@ namespace Jalvivex.Workflows.Tasks
 
             // Bootstrap values are seeded before the child steps run, so every step can read them.
             SetBootstrapData(context);
-            // Exposes the workflow object to all steps under the global key "__WORKFLOW".
-            SetOutput(GetGlobalVariableSpace(context), "__WORKFLOW", _workflow, true);
+            // Exposes the workflow object to all steps under the global key "__WORKFLOW". A start
+            // task nested as a branch body (fluent builder) has no workflow of its own.
+            if (_workflow != null)
+                SetOutput(GetGlobalVariableSpace(context), "__WORKFLOW", _workflow, true);
 
             //keep it, fo rnow we are executing everything that we can get, after all the start is the starting point not the endpoint
             var targets = Children.ToArray();
@@ -288,8 +290,9 @@ namespace Jalvivex.Workflows.Tasks
             foreach (var parentTask in Parents)
                 parentTask.UseLoggerFactory(GetLoggerFactory());
 
-            // Register the parent tasks under this start task and start them
-            var parentTasks = Parents.ToArray();
+            // Register the parent triggers under this start task and start them. A start task
+            // nested as a branch body has a task as parent, which keeps its children.
+            var parentTasks = Parents.Where(p => p is IWorkflowTaskTriggerBase).ToArray();
 
             foreach (var parentTask in parentTasks)
             {

@@ -321,7 +321,13 @@ namespace Jalvivex.Workflows.Tasks
 
         protected virtual Task<bool> DoTearDownAsync() => Task.FromResult(true);
 
-        public virtual async Task StartAsync()
+        public virtual Task StartAsync() => StartTreeAsync();
+
+        /// <summary>
+        /// Sets up this task and the tasks below it. Children are set up through this method, not
+        /// StartAsync, so a start task nested as a branch body does not look for triggers.
+        /// </summary>
+        private async Task StartTreeAsync()
         {
             if (_isStarted) return;
             _isStarted = true;
@@ -343,7 +349,7 @@ namespace Jalvivex.Workflows.Tasks
 
             if (this is IWorkflowTaskTriggerBase) return;
             foreach (var child in Children.Where(c => c != null).ToArray())
-                await child.StartAsync();
+                await child.StartTreeAsync();
         }
 
         public virtual async Task StopAsync()
