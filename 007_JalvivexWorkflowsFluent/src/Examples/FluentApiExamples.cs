@@ -41,13 +41,14 @@ namespace Jalvivex.Workflows.Fluent.Examples
         /// <summary>Reference level: Beginner. Sequential pipeline with data.</summary>
         public async Task SequentialPipeline()
         {
-            // Set reads rawData as bytes and decodes it as UTF-8. WriteFile then takes the
-            // variable name "transformed", not a literal text.
+            // Set reads rawData as bytes, decodes it as UTF-8 and encodes the upper-cased text
+            // again, as WriteFile writes bytes. WriteFile takes the variable name "transformed",
+            // not a literal text.
             var workflow = FluentWorkflow.Create("Sequential Pipeline", _loggerFactory)
                 .TriggerOnce()
                 .ReadFile("input.csv", name: "Read Input").WithOutput("rawData")
                 .Then
-                .Set("transformed", "System.Text.Encoding.UTF8.GetString(rawData).ToUpper()")
+                .Set("transformed", "System.Text.Encoding.UTF8.GetBytes(System.Text.Encoding.UTF8.GetString(rawData).ToUpper())")
                     .Named("Transform")
                 .Then
                 .WriteFile("output.csv", "transformed", name: "Write Output")
@@ -302,7 +303,7 @@ namespace Jalvivex.Workflows.Fluent.Examples
                 .Group("Transform", g => g
                     .Async("Parallel Transform")
                     .Parallel(
-                        new SetVariableTask { CustomOutputVariableName = "upper", Value = ExpressionMarker.Expression("System.Text.Encoding.UTF8.GetString(rawData).ToUpper()"), Name = "Normalize" },
+                        new SetVariableTask { CustomOutputVariableName = "upper", Value = ExpressionMarker.Expression("System.Text.Encoding.UTF8.GetBytes(System.Text.Encoding.UTF8.GetString(rawData).ToUpper())"), Name = "Normalize" },
                         new SetVariableTask { CustomOutputVariableName = "trimmed", Value = ExpressionMarker.Expression("System.Text.Encoding.UTF8.GetString(rawData).Trim()"), Name = "Trim" }
                     )
                     .Synchronize("Await transforms"))
