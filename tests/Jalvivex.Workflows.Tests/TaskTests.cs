@@ -1,0 +1,72 @@
+using System.Text;
+using Jalvivex.Workflows.Contracts;
+using Jalvivex.Workflows.Tasks;
+using Jalvivex.Workflows.Triggers;
+using Xunit;
+
+namespace Jalvivex.Workflows.Tests;
+
+public class TaskTests
+{
+    /// <summary>Runs the tasks one after another (each the child of the one before) in a workflow started once.</summary>
+    private static async Task<IWorkflowDataContext> Run(params WorkflowTaskBase[] tasks)
+    {
+        var workflow = new Workflow();
+        await workflow.AddTriggerAsync(new OneTimeTrigger());
+        await workflow.AddTaskAsync(tasks[0]);
+        for (var i = 1; i < tasks.Length; i++)
+            await tasks[i - 1].AddChildAsync(tasks[i]);
+        return await workflow.StartAsync().WaitAsync(TimeSpan.FromSeconds(60));
+    }
+
+    private static SetVariableTask Set(string name, string value) => new() { CustomOutputVariableName = name, Value = value };
+
+    [Fact]
+    public async Task StringAndByteTasksTransformTheTextInTurn()
+    {
+        var result = await Run(
+            Set("text", "hello world"),
+            new StringReplaceTask { OldValue = "world", NewValue = "there" },
+            new ConcatStringsTask { Text = "!" },
+            new ConvertStringToByteTask(),
+            new ConvertByteToStringTask { CustomOutputVariableName = "converted" },
+            new StringSplitTask { Delimiters = [" "], CustomOutputVariableName = "parts" });
+
+        Assert.Equal("hello there!", result["converted"]);
+        Assert.Equal(["hello", "there!"], (string[])result["parts"]);
+    }
+
+    [Fact]
+    public async Task FileAndDirectoryTasksWorkOnTheDisk()
+    {
+        var root = Directory.CreateTempSubdirectory("files-").FullName;
+        var source = Path.Combine(root, "in", "a.txt");
+        var copy = Path.Combine(root, "out");
+
+        var result = await Run(
+            new CreateDirectoryTask { DirectoryPath = Path.Combine(root, "in") },
+            Set("data", "=System.Text.Encoding.UTF8.GetBytes(\"abc\")"),
+            new WriteFileTask { FileName = source, CustomInputVariableName = "data" },
+            new FileExistsTask { FilePath = source, CustomOutputVariableName = "exists" },
+            new ReadFileTask { FileName = source, CustomOutputVariableName = "read" },
+            new FileCopyTask { SourcePath = Path.Combine(root, "in"), TargetPath = copy, Pattern = "*.txt" },
+            new GetFileListTask { DirectoryPath = copy, Pattern = "*.txt", CustomOutputVariableName = "files" },
+            Set("root", root),
+            new CombinePathTask { CustomInputVariableName = "root", PathPart = "in", CustomOutputVariableName = "combined" },
+            new GetFileNameTask { FilePath = source, CustomOutputVariableName = "name" },
+            new GetDirectoryNameTask { SourcePath = source, CustomOutputVariableName = "dir" },
+            new DeleteFileTask { FilePath = source },
+            new FileExistsTask { FilePath = source, CustomOutputVariableName = "existsAfterDelete" },
+            new DeleteDirectoryTask { DirectoryPath = copy, Recursive = true },
+            new DirectoryExistsTask { DirectoryPath = copy, CustomOutputVariableName = "copyExists" });
+
+        Assert.Equal(true, result["exists"]);
+        Assert.Equal("abc", Encoding.UTF8.GetString((byte[])result["read"]));
+        Assert.Equal([Path.Combine(copy, "a.txt")], ((IEnumerable<FileInfo>)result["files"]).Select(f => f.FullName));
+        Assert.Equal(Path.Combine(root, "in"), result["combined"]);
+        Assert.Equal("a.txt", result["name"]);
+        Assert.Equal(Path.Combine(root, "in"), result["dir"]);
+        Assert.Equal(false, result["existsAfterDelete"]);
+        Assert.Equal(false, result["copyExists"]);
+    }
+}
