@@ -164,7 +164,7 @@ namespace Jalvivex.Workflows
 
         public void SetErrorState(Exception e, string taskName)
         {
-            SetOutput("__ERROROCCURED", true);
+            SetOutput("__ERROROCCURED", (object)true);
             SetOutput($"EX_{taskName}", e);
 
             SetOutput<Exception>(e);

@@ -69,4 +69,64 @@ public class TaskTests
         Assert.Equal(false, result["existsAfterDelete"]);
         Assert.Equal(false, result["copyExists"]);
     }
+
+    [Fact]
+    public async Task CollectionAndJsonTasksBuildCountAndRoundTripAList()
+    {
+        var result = await Run(
+            new CreateCollectionTask { TypeName = "System.String" },
+            new AddItemToCollectionTask { Item = "a" },
+            new AddItemToCollectionTask { Item = "=\"b\"", CustomOutputVariableName = "list" },
+            new GetCollectionItemCountTask { CustomInputVariableName = "list", CustomOutputVariableName = "count" },
+            new SerializeToJsonTask { CustomInputVariableName = "list", CustomOutputVariableName = "json" },
+            new DeserializeFromJsonTask { CustomInputVariableName = "json", TypeName = "System.String[]", CustomOutputVariableName = "array" });
+
+        Assert.Equal(2, result["count"]);
+        Assert.Equal(["a", "b"], (string[])result["array"]);
+    }
+
+    [Fact]
+    public async Task TryCatchScopeCatchesAThrownErrorAndHandsItOn()
+    {
+        var scope = new TryCatchScopeTask { CustomOutputVariableName = "caught" };
+        await scope.AddChildAsync(new ThrowExceptionTask { Message = "boom" });
+        var conclusion = new StartTask();
+        await scope.AddChildAsync(conclusion);
+        await conclusion.AddChildAsync(new GetExceptionTask { MessageOnly = true, CustomOutputVariableName = "message" });
+
+        var result = await Run(scope);
+
+        Assert.Equal(true, result["caught"]);
+        Assert.Equal("boom", result["message"]);
+    }
+
+    /// <summary>Fails until its third run.</summary>
+    private sealed class FlakyTask : WorkflowTaskBase
+    {
+        public int Calls;
+
+        protected override Task<bool> DoAsync(IWorkflowDataContext context) =>
+            ++Calls < 3 ? throw new IOException("not yet") : Task.FromResult(true);
+    }
+
+    [Fact]
+    public async Task FailuresAreRetriedAndWithContinueOnErrorTheRunGoesOnFlagged()
+    {
+        var flaky = new FlakyTask { RetryEnabled = true, MaxRetries = 2, RetryInterval = TimeSpan.FromMilliseconds(10) };
+        var failing = new ThrowExceptionTask { Message = "again", ContinueOnError = true };
+
+        var result = await Run(flaky, Set("afterRetries", "yes"), failing, new GetTasksErrorStateTask { CustomOutputVariableName = "flagged" });
+
+        Assert.Equal(3, flaky.Calls);
+        Assert.Equal("yes", result["afterRetries"]);
+        Assert.Equal(true, result["flagged"]);
+    }
+
+    [Fact]
+    public async Task WithoutContinueOnErrorAFailureEndsTheRun()
+    {
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Run(new ThrowExceptionTask { Message = "stop here" }, Set("never", "x")));
+
+        Assert.Contains("stop here", error.Message);
+    }
 }

@@ -424,6 +424,15 @@ namespace Jalvivex.Workflows.Tasks
                 RaiseEvent(WorkflowTaskEventIds.ExecutionCancelled, task: this);
                 throw;
             }
+            catch (Exception) when (HasError)
+            {
+                // A failure that is not continued ends this task and the tasks below it, so a
+                // scope that catches it can still see the run complete.
+                HasCompleted = true;
+                Status = WorkflowTaskStatus.CompletedWithError;
+                CancelChildrenOf(this);
+                throw;
+            }
             finally
             {
                 stopwatch.Stop();
