@@ -129,4 +129,59 @@ public class TaskTests
 
         Assert.Contains("stop here", error.Message);
     }
+    /// <summary>Notes what a variable holds each time it runs.</summary>
+    private sealed class RecordTask(string variable) : WorkflowTaskBase
+    {
+        public readonly System.Collections.Concurrent.ConcurrentQueue<object> Seen = new();
+
+        protected override Task<bool> DoAsync(IWorkflowDataContext context)
+        {
+            Seen.Enqueue(context.TryGet(variable));
+            return Task.FromResult(true);
+        }
+    }
+
+    private static async Task<T> Scope<T>(T scope, WorkflowTaskBase branch) where T : WorkflowTaskBase
+    {
+        await scope.AddChildAsync(branch);
+        return scope;
+    }
+
+    [Fact]
+    public async Task LogicalTasksBranchLoopIterateSplitAndMerge()
+    {
+        var taken = new RecordTask("flag");
+        var skipped = new RecordTask("flag");
+        var items = new RecordTask("item");
+        var merged = new RecordTask("flag");
+        var left = new RecordTask("flag");
+        var right = new RecordTask("flag");
+        var merge = new MergeTask { TreatAsAndGate = true };
+        await merge.AddChildAsync(merged);
+        var split = new SplitTask();
+        await split.AddChildAsync(left);
+        await split.AddChildAsync(right);
+        await left.AddChildAsync(merge);
+        await right.AddChildAsync(merge);
+
+        var result = await Run(
+            Set("flag", "=true"),
+            Set("n", "=0"),
+            await Scope(new ConditionalScope { Condition = "=flag" }, taken),
+            await Scope(new ConditionalScope { Condition = "=!flag" }, skipped),
+            await Scope(new LoopTask { Expression = "=n < 3", DoNotCreateIsolatedVariableScope = true }, Set("n", "=n + 1")),
+            await Scope(new ForEachTask { Expression = "=new[] { 1, 2, 3 }", ElementVariableName = "item" }, items),
+            new WaitTask { Interval = 10 },
+            new GetDateTimeTask { Format = "yyyy", CustomOutputVariableName = "year" },
+            split);
+
+        Assert.Single(taken.Seen);
+        Assert.Empty(skipped.Seen);
+        Assert.Equal(3, result["n"]);
+        Assert.Equal([1, 2, 3], items.Seen);
+        Assert.Equal(DateTimeOffset.Now.Year.ToString(), result["year"]);
+        Assert.Single(left.Seen);
+        Assert.Single(right.Seen);
+        Assert.Single(merged.Seen);
+    }
 }

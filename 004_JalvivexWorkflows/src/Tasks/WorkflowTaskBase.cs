@@ -62,6 +62,7 @@ namespace Jalvivex.Workflows.Tasks
         private IWorkflowDataContext _currentContext;
         private IWorkflowDataContext _lastContext;
         private readonly ConcurrentDictionary<Guid, Task> _pendingTasks = new();
+        private int _executions;
 
         protected WorkflowTaskBase()
         {
@@ -385,6 +386,20 @@ namespace Jalvivex.Workflows.Tasks
 
         public virtual async Task ExecuteAsync(IWorkflowDataContext context)
         {
+            // Counted until the children are done too, so no completion check falls in between.
+            Interlocked.Increment(ref _executions);
+            try
+            {
+                await ExecuteThisAndChildrenAsync(context);
+            }
+            finally
+            {
+                Interlocked.Decrement(ref _executions);
+            }
+        }
+
+        private async Task ExecuteThisAndChildrenAsync(IWorkflowDataContext context)
+        {
             if (IgnoreIfDebuggerIsAttached && Debugger.IsAttached)
             {
                 Logger.LogDebug("[{Task}] Skipped, a debugger is attached", this);
@@ -577,9 +592,10 @@ namespace Jalvivex.Workflows.Tasks
 
         public bool CheckFullCompletion()
         {
-            if (!_pendingTasks.IsEmpty) return false;
+            if (!_pendingTasks.IsEmpty || _executions > 0) return false;
             if (!IgnoreTaskCompletionHandling && !HasCompleted && !HasCancelled) return false;
-            return Children.Where(c => c != null).All(c => c.CheckFullCompletion());
+            // A child still idle once this task is done is a branch it chose not to run.
+            return Children.Where(c => c != null).All(c => c.CheckFullCompletion() || c.Status == WorkflowTaskStatus.Idle);
         }
 
         #endregion
