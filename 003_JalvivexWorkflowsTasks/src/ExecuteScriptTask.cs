@@ -199,7 +199,7 @@ namespace Jalvivex.Workflows.Tasks
             /// <summary>
             ///     The data context handed into the script.
             /// </summary>
-            public object DataContext;
+            public dynamic DataContext;
         }
 
         #endregion

@@ -291,17 +291,21 @@ namespace Jalvivex.Workflows.Tasks
                 UseShellExecute = UseShellExecute,
                 Arguments = Resolve<string? >(Arguments),
                 WorkingDirectory = Resolve<string? >(WorkingDirectory),
-                Domain = Resolve<string? >(Domain),
                 UserName = Resolve<string? >(UserName),
-                PasswordInClearText = Resolve<string? >(Password),
                 WindowStyle = WindowStyle,
                 CreateNoWindow = CreateNoWindow,
-                LoadUserProfile = LoadUserProfile,
                 // Report standard output to process stream
                 RedirectStandardOutput = RedirectConsoleOutput,
                 // Report error output to process stream
                 RedirectStandardError = RedirectConsoleOutput
             };
+            // Domain, password and user profile exist only on Windows; elsewhere their setters throw.
+            if (OperatingSystem.IsWindows())
+            {
+                startInfo.Domain = Resolve<string? >(Domain);
+                startInfo.PasswordInClearText = Resolve<string? >(Password);
+                startInfo.LoadUserProfile = LoadUserProfile;
+            }
 
 
             // The process is created unstarted so the output handlers can be attached before Start
@@ -411,11 +415,11 @@ namespace Jalvivex.Workflows.Tasks
         private bool _autoDispose = true;
         private string _workingDirectory;
         /// <summary>
-        /// Defaults to the current domain name wrapped in double quotes, and the user name below is
-        /// set the same way; both pass through Resolve before use.
+        /// Defaults to the current domain name, and the user name below to the current user; both
+        /// pass through Resolve before use, where plain text stays as it is.
         /// </summary>
-        private string _domain = $"\"{Environment.UserDomainName}\"";
-        private string _userName = $"\"{Environment.UserName}\"";
+        private string _domain = Environment.UserDomainName;
+        private string _userName = Environment.UserName;
         private string _arguments ;
         private bool _waitForExit = true;
         private bool _loadUserProfile;

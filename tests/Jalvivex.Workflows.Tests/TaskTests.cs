@@ -184,4 +184,78 @@ public class TaskTests
         Assert.Single(right.Seen);
         Assert.Single(merged.Seen);
     }
+    [Fact]
+    public async Task StatedScopesRunTheirBranchOnlyOnAChangeOrOnceTheIntervalHasPassed()
+    {
+        var drop = Directory.CreateTempSubdirectory("states-").FullName;
+        var changed = new RecordTask("value");
+        var throttled = new RecordTask("value");
+
+        foreach (var value in new[] { "a", "a", "b" })
+            await Run(
+                Set("value", value),
+                await Scope(new ChangeDetectedScope { StateValue = "=value", PersistenceIdentifier = "changes", DropPath = drop }, changed),
+                await Scope(new TimeThrottledScope { Interval = TimeSpan.FromHours(1), PersistenceIdentifier = "throttle", DropPath = drop }, throttled));
+
+        Assert.Equal(["a", "b"], changed.Seen);
+        Assert.Equal(["a"], throttled.Seen);
+    }
+
+    [Fact]
+    public async Task SingletonLetsItsBranchRunOnceAndAsyncTaskCanWaitForItsBranch()
+    {
+        var once = new RecordTask("item");
+        var background = new RecordTask("item");
+
+        await Run(
+            await Scope(new ForEachTask { Expression = "=new[] { 1, 2, 3 }", ElementVariableName = "item" }, await Scope(new SingletonTask(), once)),
+            await Scope(new AsyncTask { WaitForBranchCompletion = true }, background));
+
+        Assert.Equal([1], once.Seen);
+        Assert.Single(background.Seen);
+    }
+    /// <summary>Hands an object into the run under a name.</summary>
+    private sealed class PutTask(string name, object value) : WorkflowTaskBase
+    {
+        protected override Task<bool> DoAsync(IWorkflowDataContext context)
+        {
+            SetOutput(context, name, value);
+            return Task.FromResult(true);
+        }
+    }
+
+    [Fact]
+    public async Task RuntimeTasksRunAnotherWorkflowAScriptAProcessAndDisposeWhatTheyAreGiven()
+    {
+        var inner = new Workflow();
+        await inner.AddTriggerAsync(new OneTimeTrigger());
+        await inner.AddTaskAsync(Set("reply", "=greeting + \" back\""));
+        var stream = new MemoryStream();
+        using var self = System.Diagnostics.Process.GetCurrentProcess();
+
+        var result = await Run(
+            Set("greeting", "hi"),
+            new PutTask("inner", inner),
+            new ExecuteWorkflowTask { CustomInputVariableName = "inner", DataHandoverEnabled = true, WaitForCompletion = true, MergeOutputEnabled = true },
+            new ExecuteScriptTask { Script = "return DataContext.greeting + \"!\";", CustomOutputVariableName = "script" },
+            new ResolveTypeTask { TypeName = "System.Text.StringBuilder", CustomOutputVariableName = "type" },
+            new ShellExecuteTask { FileName = "sh", Arguments = "-c \"echo out; exit 3\"", RedirectConsoleOutput = true, CustomOutputVariableName = "shell" },
+            new GetProcessesTask { ProcessName = self.ProcessName, CustomOutputVariableName = "processes" },
+            new SelectProcessTask { ProcessName = self.Id.ToString(), AutoDispose = false, CustomOutputVariableName = "selected" },
+            new DebugOutputTask { Message = "=greeting" },
+            new PutTask("stream", stream),
+            new DisposeObjectTask { CustomInputVariableName = "stream" },
+            new CollectGarbageTask(),
+            new GetApplicationDirectoryTask { CustomOutputVariableName = "appDir" });
+
+        Assert.Equal("hi back", result["reply"]);
+        Assert.Equal("hi!", result["script"]);
+        Assert.Equal(typeof(StringBuilder), result["type"]);
+        var shell = (ProcessExecutionResult)result["shell"];
+        Assert.Equal((3, "out\n", false), (shell.ExitCode, shell.Output, shell.IsSuccess));
+        Assert.Contains(((IEnumerable<System.Diagnostics.Process>)result["processes"]), p => p.Id == self.Id);
+        Assert.Equal(self.Id, ((System.Diagnostics.Process)result["selected"]).Id);
+        Assert.False(stream.CanRead);
+        Assert.Equal(AppContext.BaseDirectory, result["appDir"]);
+    }
 }
