@@ -129,6 +129,7 @@ public class TaskTests
 
         Assert.Contains("stop here", error.Message);
     }
+
     /// <summary>Notes what a variable holds each time it runs.</summary>
     private sealed class RecordTask(string variable) : WorkflowTaskBase
     {
@@ -184,6 +185,7 @@ public class TaskTests
         Assert.Single(right.Seen);
         Assert.Single(merged.Seen);
     }
+
     [Fact]
     public async Task StatedScopesRunTheirBranchOnlyOnAChangeOrOnceTheIntervalHasPassed()
     {
@@ -214,6 +216,7 @@ public class TaskTests
         Assert.Equal([1], once.Seen);
         Assert.Single(background.Seen);
     }
+
     /// <summary>Hands an object into the run under a name.</summary>
     private sealed class PutTask(string name, object value) : WorkflowTaskBase
     {
