@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text;
 using Jalvivex.Workflows.Contracts;
 using Jalvivex.Workflows.Tasks;
@@ -260,5 +261,137 @@ public class TaskTests
         Assert.Equal(self.Id, ((System.Diagnostics.Process)result["selected"]).Id);
         Assert.False(stream.CanRead);
         Assert.Equal(AppContext.BaseDirectory, result["appDir"]);
+    }
+
+    private static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    /// <summary>A local token provider and file server: the file needs the bearer token it hands out, or Basic user:pw.</summary>
+    private static HttpListener Serve(string root)
+    {
+        var server = new HttpListener();
+        server.Prefixes.Add(root);
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var context = await server.GetContextAsync();
+                var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                var authorization = context.Request.Headers["Authorization"];
+                var reply = context.Request.Url!.AbsolutePath switch
+                {
+                    "/.well-known/openid-configuration" => $"{{\"token_endpoint\":\"{root}token\"}}",
+                    "/token" when body.Contains("client_secret=secret") && body.Contains("scope=read") => "{\"access_token\":\"T1\"}",
+                    "/file" when authorization is "Bearer T1" or "Basic dXNlcjpwdw==" => "content",
+                    _ => null
+                };
+                context.Response.StatusCode = reply == null ? 401 : 200;
+                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply ?? ""));
+                context.Response.Close();
+            }
+        });
+        return server;
+    }
+
+    [Fact]
+    public async Task HttpTasksFetchATokenAndDownloadWithItOrWithBasicCredentials()
+    {
+        var root = $"http://localhost:{FreePort()}/";
+        using var server = Serve(root);
+
+        var result = await Run(
+            new DownloadFileTask { Url = root + "file", UserName = "user", Password = "pw", CustomOutputVariableName = "basic" },
+            new DownloadFileTask { Url = root + "file", ContinueOnError = true, CustomOutputVariableName = "refused" },
+            new CreateAuthenticationHeadersTask { Authority = root, ClientId = "id", ClientSecret = "secret", Scopes = "read" },
+            new DownloadFileTask { Url = root + "file", CustomOutputVariableName = "bearer" },
+            new GetTasksErrorStateTask { CustomOutputVariableName = "flagged" });
+
+        Assert.Equal("content", Encoding.UTF8.GetString((byte[])result["bearer"]));
+        Assert.Equal("content", Encoding.UTF8.GetString((byte[])result["basic"]));
+        Assert.IsType<HttpRequestException>(result["refused"]);
+        Assert.Equal(true, result["flagged"]);
+    }
+
+    [Fact]
+    public async Task HttpListenerTriggerRunsTheWorkflowForEachRequestAndItWritesTheAnswer()
+    {
+        var root = $"http://localhost:{FreePort()}/";
+        var workflow = new Workflow();
+        await workflow.AddTriggerAsync(new HttpListenerTrigger { Prefixes = root });
+        await workflow.AddTaskAsync(new WriteStringToResponseTask { Content = "=\"héllo \" + DateTime.Now.Year" });
+        var running = workflow.StartAsync();
+        using var client = new HttpClient();
+
+        string answer = null;
+        for (var attempt = 0; answer == null && attempt < 100; attempt++)
+            try { answer = await client.GetStringAsync(root + "any"); }
+            catch (HttpRequestException) { await Task.Delay(100); }
+        var second = await client.GetStringAsync(root + "again");
+        await workflow.StopAsync();
+        await running.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal("héllo " + DateTime.Now.Year, answer);
+        Assert.Equal(answer, second);
+    }
+
+    /// <summary>Starts a workflow on the trigger, pokes it until the recorder has seen enough runs, then stops it.</summary>
+    private static async Task<RecordTask> RunUntilFired(WorkflowTaskTriggerBase trigger, int times, Action poke = null)
+    {
+        var workflow = new Workflow();
+        await workflow.AddTriggerAsync(trigger);
+        var record = new RecordTask("fired");
+        await workflow.AddTaskAsync(record);
+        var running = workflow.StartAsync();
+        for (var i = 0; record.Seen.Count < times && i < 150; i++)
+        {
+            poke?.Invoke();
+            await Task.Delay(100);
+        }
+
+        await workflow.StopAsync();
+        await running.WaitAsync(TimeSpan.FromSeconds(30));
+        return record;
+    }
+
+    [Fact]
+    public async Task TimedTriggerFiresEachIntervalWithItsTimestampUntilStopped()
+    {
+        var record = await RunUntilFired(new TimedTrigger { Interval = 50, CustomOutputVariableName = "fired" }, 3);
+        var firedBeforeStop = record.Seen.Count;
+        await Task.Delay(300);
+
+        Assert.True(firedBeforeStop >= 3);
+        Assert.Equal(firedBeforeStop, record.Seen.Count);
+        Assert.All(record.Seen, seen => Assert.IsType<DateTimeOffset>(seen));
+    }
+
+    [Fact]
+    public async Task CronTriggerFiresOnItsSchedule()
+    {
+        var record = await RunUntilFired(new CronTrigger { CronExpression = "* * * * * ? *", CustomOutputVariableName = "fired" }, 2);
+
+        Assert.True(record.Seen.Count >= 2);
+        Assert.All(record.Seen, seen => Assert.IsType<DateTimeOffset>(seen));
+    }
+
+    [Fact]
+    public async Task FileTriggerFiresForAFileCreatedInTheWatchedFolder()
+    {
+        var folder = Directory.CreateTempSubdirectory("watched-").FullName;
+        var trigger = new FileTrigger { Path = folder, Filter = "*.csv", OnCreateEventEnabled = true, CustomOutputVariableName = "fired" };
+        var created = 0;
+
+        var record = await RunUntilFired(trigger, 1, () => File.WriteAllText(Path.Combine(folder, $"{created++}.csv"), "x"));
+
+        var fired = Assert.IsType<FileSystemEventArgs>(Assert.Single(record.Seen.Take(1)));
+        Assert.Equal(WatcherChangeTypes.Created, fired.ChangeType);
+        Assert.EndsWith(".csv", fired.FullPath);
     }
 }
