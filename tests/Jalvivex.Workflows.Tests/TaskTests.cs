@@ -394,4 +394,49 @@ public class TaskTests
         Assert.Equal(WatcherChangeTypes.Created, fired.ChangeType);
         Assert.EndsWith(".csv", fired.FullPath);
     }
+
+    [Fact]
+    public async Task SendMailTaskDeliversTheMessageWithItsAttachmentOverSmtp()
+    {
+        var inbox = Directory.CreateTempSubdirectory("inbox-").FullName;
+        var port = FreePort();
+        using var stop = new CancellationTokenSource();
+        var receiving = SmtpReceiver.FolderMessageStore.RunAsync(port, inbox, stop.Token);
+
+        await Run(
+            Set("name", "Ada"),
+            new CreateMailAttachmentTask { FileName = "note.txt", Content = "attached text", ContentType = "text/plain" },
+            new SendMailTask
+            {
+                Host = "localhost", Port = port.ToString(), EnableSsl = false, Sender = "robot@example.org",
+                Recipient = "ada@example.org; bob@example.org", Subject = "=\"Hello \" + name", Body = "Report attached."
+            });
+        stop.Cancel();
+
+        var message = File.ReadAllText(Assert.Single(Directory.GetFiles(inbox, "*.eml")));
+        Assert.Contains("ada@example.org", message);
+        Assert.Contains("bob@example.org", message);
+        Assert.Contains("Subject: Hello Ada", message);
+        Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("Report attached.")), message);
+        Assert.Contains("name=note.txt", message);
+        Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("attached text")), message);
+    }
+
+    [Fact]
+    public async Task ChatGptPromptTaskAnswersFromTheEndpointAndCarriesTheConversationOver()
+    {
+        var endpoint = $"http://localhost:{FreePort()}/v1/chat/completions/";
+        using var service = ChatCompletions.ChatCompletionsEndpoint.Start(endpoint);
+        var store = Guid.NewGuid().ToString();
+
+        var result = await Run(
+            Set("question", "How far is the moon?"),
+            new ChatGptPromptTask { Endpoint = endpoint, ApiKey = "key", Prompt = "=question", UseContextCarryOver = true, EngramStoreId = store, CustomOutputVariableName = "answer" },
+            new ChatGptPromptTask { Endpoint = endpoint, Prompt = "no key", ContinueOnError = true, CustomOutputVariableName = "refused" });
+
+        Assert.Equal("Echo: How far is the moon?", result["answer"]);
+        Assert.Contains("No API key provided.", ((Exception)result["refused"]).Message);
+        var history = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, ".engram", store));
+        Assert.Contains("Echo: How far is the moon?", history);
+    }
 }
