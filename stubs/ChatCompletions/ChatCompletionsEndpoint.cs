@@ -6,7 +6,6 @@
 // Endpoint to that address.
 using System.Net;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace ChatCompletions;
