@@ -263,7 +263,7 @@ public class TaskTests
         Assert.Equal(AppContext.BaseDirectory, result["appDir"]);
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         probe.Start();
