@@ -132,7 +132,7 @@ public class CaptureImageTask : WorkflowTaskBase
         if (W > 0 && H > 0)
         {
             var img2 = await _screenCaptureService.CaptureRectangleAsync(hwnd, X, Y, W, H, UseGreyScale);
-            SetOutput<System.Drawing.Image>(context, img2);
+            SetOutput<System.Drawing.Image>(context, img2, true);
             _image = img2;
         }
         else
