@@ -1,8 +1,6 @@
-// Part of the plain Nodify stand-in (see Commands.cs): the observable collection the view models
-// keep nodes, connectors and connections in.
 using System.Collections.ObjectModel;
 
-namespace Nodify;
+namespace Jalvivex.Workflows.UI.Core.Shared;
 
 /// <summary>
 /// An observable collection that runs the registered callbacks for each item added or removed;

@@ -1,9 +1,6 @@
-// Plain stand-in for the Nodify node-editor package (not served here), written from what 011 and
-// 002 call: only those types and members, so the project's own code compiles unchanged. This file
-// holds the commands the view models expose.
 using System.Windows.Input;
 
-namespace Nodify;
+namespace Jalvivex.Workflows.UI.Core.Shared;
 
 /// <summary>A command whose CanExecute the view model re-evaluates on demand.</summary>
 public interface INodifyCommand : ICommand
