@@ -119,7 +119,7 @@ public sealed class TdsServer : IDisposable
                         switch (type)
                         {
                             case Login7: Login(payload, tokens); break;
-                            case SqlBatch: Execute(Encoding.Unicode.GetString(payload, AllHeadersLength(payload), payload.Length - AllHeadersLength(payload)), [], false, tokens); break;
+                            case SqlBatch: Execute(Encoding.Unicode.GetString(payload.AsSpan(AllHeadersLength(payload))), [], false, tokens); break;
                             case Rpc: Call(payload, tokens); break;
                             case TransactionManager: Transaction(payload, tokens); break;
                             case Attention: tokens.Done(0xFD, 0x20, 0, 0); break;
@@ -346,13 +346,19 @@ public sealed class TdsServer : IDisposable
             for (var offset = 0; offset == 0 || offset < message.Length; offset += chunk)
             {
                 var length = Math.Min(chunk, message.Length - offset);
-                var header = new byte[] { 0x04, (byte)(offset + length >= message.Length ? 1 : 0), 0, 0, 0, 0, packetId++, 0 };
-                BinaryPrimitives.WriteUInt16BigEndian(header.AsSpan(2), (ushort)(length + 8));
-                _stream.Write(header);
+                _stream.Write(PacketHeader(0x04, offset + length >= message.Length, length, packetId++));
                 _stream.Write(message, offset, length);
             }
             _stream.Flush();
         }
+    }
+
+    /// <summary>The 8-byte TDS packet header: type, end-of-message flag, big-endian length with the header, packet id.</summary>
+    private static byte[] PacketHeader(byte type, bool last, int payloadLength, byte packetId)
+    {
+        var header = new byte[] { type, (byte)(last ? 1 : 0), 0, 0, 0, 0, packetId, 0 };
+        BinaryPrimitives.WriteUInt16BigEndian(header.AsSpan(2), (ushort)(payloadLength + 8));
+        return header;
     }
 
     // Latin1_General, case-insensitive: the collation sent for every nvarchar column.
@@ -389,9 +395,7 @@ public sealed class TdsServer : IDisposable
             for (var start = 0; start < count; start += 4088)
             {
                 var length = Math.Min(4088, count - start);
-                var header = new byte[] { 0x12, 0x01, 0, 0, 0, 0, 0, 0 };
-                BinaryPrimitives.WriteUInt16BigEndian(header.AsSpan(2), (ushort)(length + 8));
-                inner.Write(header);
+                inner.Write(PacketHeader(0x12, true, length, 0));
                 inner.Write(buffer, offset + start, length);
             }
         }
