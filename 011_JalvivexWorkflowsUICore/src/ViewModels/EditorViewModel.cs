@@ -456,6 +456,64 @@ namespace Jalvivex.Workflows.UI.Core.ViewModels
 
         #endregion
 
+        public EditorViewModel(ILoggerFactory loggerFactory, IServiceProvider serviceProvider, IProjectContainerService compilerService, IAssemblyLoaderService assemblyLoaderService)
+        {
+            _loggerFactory = loggerFactory;
+            _serviceProvider = serviceProvider;
+            _compilerService = compilerService;
+            _assemblyLoaderService = assemblyLoaderService;
+            _logger = loggerFactory.CreateLogger<EditorViewModel>();
+            _runtime = new EditorWorkflowRuntime(loggerFactory);
+            _runtime.TaskEventRaised += EditorViewModelOnTaskEventRaised;
+            _recentFilesService = new RecentFilesService();
+            _baseTitle = "JALVIVEX Workflows";
+            _events = new ObservableCollection<WorkflowTaskEventArgs>();
+            _selectedNodes = new NodifyObservableCollection<NodeViewModelBase>();
+
+            AvailableTriggers = new ObservableCollection<TriggerNodeViewModel>();
+            AvailableTasks = new ObservableCollection<TaskNodeViewModel>();
+            Nodes = new ObservableCollection<NodeViewModelBase>();
+            Connections = new ObservableCollection<ConnectionViewModel>();
+            Tags = new ObservableCollection<string>();
+            AssemblyFolders = new List<string>();
+            RecentFiles = new ObservableCollection<string>();
+            ContextInputs = new ObservableCollection<WorkflowContextEntryViewModel>();
+            ContextResultTree = new ObservableCollection<WorkflowContextNodeViewModel>();
+            OperationsMenu = new OperationsMenuViewModel(this);
+            PendingConnection = new PendingConnectionViewModel(this);
+
+            SaveWorkflowCommand = new DelegateCommand(SaveWorkFlow);
+            SaveAsWorkflowCommand = new DelegateCommand(SaveAsWorkflow);
+            LoadWorkflowCommand = new DelegateCommand(LoadWorkflow);
+            StopWorkflowCommand = new DelegateCommand(HandleStopRequest);
+            StartWorkflowCommand = new DelegateCommand(ExecuteStartWorkflow);
+            StartUiContextWorkflowCommand = new DelegateCommand(ExecuteStartUiContextWorkflow);
+            CopyCommand = new DelegateCommand(ExecuteCopy);
+            CutCommand = new DelegateCommand(ExecuteCut);
+            PasteCommand = new DelegateCommand(ExecutePaste);
+            CreateNewCommand = new DelegateCommand(ExecuteCreateNew);
+            GroupNodesCommand = new DelegateCommand(GroupNodes);
+            OpenTaskListCommand = new DelegateCommand(OpenTaskList);
+            ToggleDebugCommand = new DelegateCommand(ToggleDebug);
+            DeleteSelectionCommand = new DelegateCommand(DeleteSelection);
+            AutoLayoutTopDownCommand = new DelegateCommand(AutoLayoutTopDown);
+            AutoLayoutLeftRightCommand = new DelegateCommand(AutoLayoutLeftToRight);
+            AutoLayoutSmartCommand = new DelegateCommand(AutoLayoutSmart);
+            FitToViewCommand = new DelegateCommand(RequestFitToView);
+            CycleAlignmentCommand = new DelegateCommand(CycleAlignment);
+            DisconnectConnectorCommand = new DelegateCommand<ConnectorViewModel>(DisconnectConnector);
+            LoadRecentFileCommand = new DelegateCommand<string>(LoadRecentFile);
+            ValidateWorkflowCommand = new DelegateCommand(ExecuteValidateWorkflow);
+            StartWorkflowSkipValidationCommand = new DelegateCommand(ExecuteStartWorkflowSkipValidation);
+            AddContextInputCommand = new DelegateCommand(AddContextInput);
+            ClearContextInputsCommand = new DelegateCommand(ClearContextInputs);
+            CopyContextResultsCommand = new DelegateCommand(CopyContextResults);
+            ClearContextResultsCommand = new DelegateCommand(ClearContextResults);
+
+            LoadRecentFilesList();
+            CreateNewWorkflow(dontAsk: true);
+        }
+
         private void HandleStopRequest()
         {
             // Stopping is moved to the thread pool so the caller does not wait for the runtime to
