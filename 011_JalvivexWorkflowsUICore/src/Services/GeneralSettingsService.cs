@@ -13,11 +13,13 @@ namespace Jalvivex.Workflows.UI.Core.Services;
 /// </summary>
 public class GeneralSettingsService : IGeneralSettingsService
 {
-    private readonly string _rootDirectory = Path.Combine(
+    /// <summary>The editor's per-user data folder, the one the host's update marker also uses.</summary>
+    public static string DataDirectory { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "ultimate jalveNor",
-        "JALVIVEX Workflows",
-        "settings");
+        "JALVIVEX Workflows");
+
+    private readonly string _rootDirectory = Path.Combine(DataDirectory, "settings");
 
     private string SettingsFile => Path.Combine(_rootDirectory, "general.json");
 

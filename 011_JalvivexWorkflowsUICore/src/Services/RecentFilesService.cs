@@ -14,11 +14,7 @@ public class RecentFilesService
 {
     private const int MaxEntries = 10;
 
-    private readonly string _filePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "ultimate jalveNor",
-        "JALVIVEX Workflows",
-        "recent-files.json");
+    private readonly string _filePath = Path.Combine(GeneralSettingsService.DataDirectory, "recent-files.json");
 
     public List<string> Load()
     {
