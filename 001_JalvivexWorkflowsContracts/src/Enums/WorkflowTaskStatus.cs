@@ -33,7 +33,22 @@ namespace Jalvivex.Workflows.Contracts.Enums
         /// <summary>
         /// The Task has completed execution with an error.
         /// </summary>
-        CompletedWithError = 5
+        CompletedWithError = 5,
+
+        /// <summary>
+        /// The task waits for its turn.
+        /// </summary>
+        Waiting = 6,
+
+        /// <summary>
+        /// The task was passed over and not run.
+        /// </summary>
+        Skipped = 7,
+
+        // The editor's names for the states above.
+        Failed = Error,
+        Processing = Running,
+        Canceled = Cancelled
     }
 
 }

@@ -25,7 +25,7 @@ namespace Jalvivex.Workflows.Contracts.Extensions
         ManagedWorkflowContainer CreateNew(string name, string author = null, string description = null);
         ManagedWorkflowContainer CreateNew(IWorkflow workflow, string author = null, string description = null);
         ManagedWorkflowContainer Load(byte[] data, bool restoreNugetPackages = false, string nugetPackageFolder = null);
-        byte[] Save(bool ignoreReferenceAssemblies = false, bool doNotEmbedAssemblies = false);
+        byte[] Save(bool ignoreReferenceAssemblies = false, bool doNotEmbedAssemblies = false, bool addTimestamp = false, bool changeId = false);
         Task<IWorkflowDataContext> StartAsync(IWorkflowDataContext context = null, bool overrideDefaultGlobalVariableSpace = false);
         Task StopAsync();
         IWorkflow GetWorkflow();

@@ -327,7 +327,10 @@ namespace Jalvivex.Workflows.Contracts.Services
         /// name gives one of the two without saying which.
         /// </summary>
         FileSystem = 0,
-        Service = 2
+        Service = 2,
+        /// <summary>The editor's names: Local for the browsable file system, IO for compiled output.</summary>
+        Local = FileSystem,
+        IO = CompiledWorkflows
     }
 }
 

@@ -279,12 +279,18 @@ namespace Jalvivex.Workflows.Extensions.Services
             return loadedFolders.Keys.ToArray();
         }
 
-        public byte[] Save(bool ignoreReferenceAssemblies = false, bool doNotEmbedAssemblies = false)
+        /// <param name="addTimestamp">Appends the save time (UTC) to the container's version.</param>
+        /// <param name="changeId">Gives the container a new ContainerId.</param>
+        public byte[] Save(bool ignoreReferenceAssemblies = false, bool doNotEmbedAssemblies = false, bool addTimestamp = false, bool changeId = false)
         {
             if (_workflow == null)
                 throw new InvalidOperationException("No workflow is loaded");
 
             _managedWorkflowContainer ??= CreateContainer(null, null, _workflow);
+            if (addTimestamp)
+                _managedWorkflowContainer.Version = $"{_managedWorkflowContainer.Version}+{DateTime.UtcNow:yyyyMMddHHmmss}";
+            if (changeId)
+                _managedWorkflowContainer.ContainerId = Guid.NewGuid();
             _managedWorkflowContainer.Name = _workflow.Name;
             _managedWorkflowContainer.Id = _workflow.Id;
             _managedWorkflowContainer.ContainerVersion = ManagedWorkflowContainer.CurrentContainerVersion;

@@ -17,7 +17,6 @@ using Jalvivex.Workflows.Extensions.Services;
 using Jalvivex.Workflows.Tasks;
 using Jalvivex.Workflows.UI.Core.Contracts.Services;
 using Jalvivex.Workflows.UI.Core.ViewModels;
-using Jalvivex.Workflows.UI.Core.ViewModels.JalvivexControlNodesModel;
 using Jalvivex.Workflows.UI.Core.ViewModels.TaskViewModels;
 using Jalvivex.Workflows.UI.Core.ViewModels.TriggerViewModel;
 using Microsoft.Extensions.Logging;
@@ -384,7 +383,7 @@ public class ProjectContainerService : IProjectContainerService, IDisposable
             Id = Guid.NewGuid(),
             Nodes = nodesToStore?.ToList() ?? new List<NodeViewModelBase>(),
             Connections = connectionsToStore?.ToList() ?? new List<ConnectionViewModel>(),
-            TriggerStrategy = (workflow?.Task as StartTask)?.TriggerStrategy ?? WorkflowTriggerStrategy.Explicit
+            TriggerStrategy = (workflow?.Task as StartTask)?.TriggerStrategy ?? WorkflowTriggerStrategy.Default
         };
 
         if (packages is not null)

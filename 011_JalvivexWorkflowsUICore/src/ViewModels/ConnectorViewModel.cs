@@ -1,7 +1,5 @@
 using Jalvivex.Workflows.Contracts;
 using Jalvivex.Workflows.Contracts.Extensions;
-using Jalvivex.Workflows.Contracts.Results;
-using Jalvivex.Workflows.Tasks.Core;
 using Nodify;
 using static System.Net.Mime.MediaTypeNames;
 

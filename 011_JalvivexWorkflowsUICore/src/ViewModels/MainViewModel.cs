@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Threading;
 using Jalvivex.Workflows.Contracts;
 using Jalvivex.Workflows.Contracts.Extensions;
-using Jalvivex.Workflows.Extensions.Serialization;
 using Jalvivex.Workflows.Extensions.Services;
 using Jalvivex.Workflows.UI.Core.Shared;
 using Jalvivex.Workflows.UI.Core.Sink;

@@ -151,7 +151,7 @@ namespace Jalvivex.Workflows.UI.Core.ViewModels
             });
         }
 
-        private static List<IVirtualFileSystem> GetFileSystems()
+        internal static List<IVirtualFileSystem> GetFileSystems()
         {
             // Types that fail to load in an assembly drop that whole assembly rather than stopping
             // discovery.

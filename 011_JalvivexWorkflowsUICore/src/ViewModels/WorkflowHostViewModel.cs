@@ -541,8 +541,8 @@ namespace Jalvivex.Workflows.UI.Core.ViewModels
                 // The host properties are read on a worker thread because they may hit the remote
                 // host. The collections are filled only after the await, back on the UI context,
                 // where ObservableCollection must be changed.
-                var workflows = await Task.Run(() => host.Workflows);
-                var nodes = await Task.Run(() => host.Nodes);
+                var workflows = await Task.Run(() => host.GetWorkflows());
+                var nodes = await Task.Run(() => host.GetNodes());
 
                 Workflows.Clear();
 
@@ -694,7 +694,7 @@ namespace Jalvivex.Workflows.UI.Core.ViewModels
                 // successful open. If the open fails, the editor is not linked to the host.
                 editor.SetHostedSource(null, null);
 
-                await editor.OpenWorkflowAsync(content, keepOwnership: false);
+                await editor.OpenWorkflowAsync(content);
 
                 // From now on the workflow can be pushed back to where it came from.
                 editor.SetHostedSource(host, target);

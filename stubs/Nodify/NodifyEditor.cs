@@ -1,0 +1,127 @@
+// Stand-in for the Nodify node-editor controls (WPF), which the registry does not serve: only the
+// types and members the editor (011) and the calculator (002) use. The editor is a plain items
+// control whose viewport is a zoom and a top-left location; it draws no connections and offers
+// no dragging, selection or connection gestures of its own.
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using Nodify.Events;
+
+namespace Nodify
+{
+    public enum ConnectorPosition
+    {
+        Left,
+        Top,
+        Right,
+        Bottom
+    }
+
+    public class NodifyEditor : ItemsControl
+    {
+        public static bool EnableDraggingContainersOptimizations { get; set; } = true;
+
+        public static readonly DependencyProperty ViewportZoomProperty = DependencyProperty.Register(
+            nameof(ViewportZoom), typeof(double), typeof(NodifyEditor), new PropertyMetadata(1d, OnViewportChanged));
+
+        public static readonly DependencyProperty MinViewportZoomProperty = DependencyProperty.Register(
+            nameof(MinViewportZoom), typeof(double), typeof(NodifyEditor), new PropertyMetadata(0.1d));
+
+        public static readonly DependencyProperty ViewportLocationProperty = DependencyProperty.Register(
+            nameof(ViewportLocation), typeof(Point), typeof(NodifyEditor), new PropertyMetadata(default(Point), OnViewportChanged));
+
+        public double ViewportZoom
+        {
+            get => (double)GetValue(ViewportZoomProperty);
+            set => SetValue(ViewportZoomProperty, value);
+        }
+
+        public double MinViewportZoom
+        {
+            get => (double)GetValue(MinViewportZoomProperty);
+            set => SetValue(MinViewportZoomProperty, value);
+        }
+
+        public Point ViewportLocation
+        {
+            get => (Point)GetValue(ViewportLocationProperty);
+            set => SetValue(ViewportLocationProperty, value);
+        }
+
+        /// <summary>Maps canvas coordinates to editor pixels.</summary>
+        public Transform ViewportTransform { get; private set; } = Transform.Identity;
+
+        /// <summary>The mouse position in canvas coordinates.</summary>
+        public Point MouseLocation { get; private set; }
+
+        /// <summary>Zooms to the given factor, keeping the canvas point under the given location.</summary>
+        public void ZoomAtPosition(double zoom, Point location)
+        {
+            var factor = Math.Max(zoom, MinViewportZoom) / ViewportZoom;
+            ViewportLocation = location - (location - ViewportLocation) / factor;
+            ViewportZoom *= factor;
+        }
+
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            MouseLocation = ViewportTransform.Inverse?.Transform(e.GetPosition(this)) ?? e.GetPosition(this);
+            base.OnMouseMove(e);
+        }
+
+        private static void OnViewportChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var editor = (NodifyEditor)d;
+            var zoom = editor.ViewportZoom;
+            editor.ViewportTransform = new MatrixTransform(zoom, 0, 0, zoom, -editor.ViewportLocation.X * zoom, -editor.ViewportLocation.Y * zoom);
+        }
+    }
+
+    public delegate void ZoomEventHandler(object sender, ZoomEventArgs e);
+
+    /// <summary>An overview of the editor's items that asks the editor to zoom when the wheel turns over it.</summary>
+    public class Minimap : ItemsControl
+    {
+        public event ZoomEventHandler Zoom;
+
+        public static readonly DependencyProperty ViewportLocationProperty = DependencyProperty.Register(
+            nameof(ViewportLocation), typeof(Point), typeof(Minimap));
+
+        public static readonly DependencyProperty ViewportZoomProperty = DependencyProperty.Register(
+            nameof(ViewportZoom), typeof(double), typeof(Minimap), new PropertyMetadata(1d));
+
+        /// <summary>The shown editor's top-left canvas point, which stays in place when zooming.</summary>
+        public Point ViewportLocation
+        {
+            get => (Point)GetValue(ViewportLocationProperty);
+            set => SetValue(ViewportLocationProperty, value);
+        }
+
+        public double ViewportZoom
+        {
+            get => (double)GetValue(ViewportZoomProperty);
+            set => SetValue(ViewportZoomProperty, value);
+        }
+
+        protected override void OnMouseWheel(MouseWheelEventArgs e)
+        {
+            Zoom?.Invoke(this, new ZoomEventArgs(ViewportZoom * (e.Delta > 0 ? 1.1 : 1 / 1.1), ViewportLocation));
+            e.Handled = true;
+        }
+    }
+}
+
+namespace Nodify.Events
+{
+    public class ZoomEventArgs(double zoom, Point location) : RoutedEventArgs
+    {
+        public double Zoom { get; } = zoom;
+
+        public Point Location { get; } = location;
+    }
+}
+
+namespace Nodify.Interactivity
+{
+    public class MouseGesture(MouseAction action) : System.Windows.Input.MouseGesture(action);
+}
