@@ -34,9 +34,15 @@ public struct ShellFileInfo
     public string szTypeName;
 }
 
-/// <summary>shell32.dll: file and folder icons for the project browser.</summary>
+/// <summary>shell32.dll: file and folder icons for the project browser, and telling the shell that file associations changed.</summary>
 public static class Shell32
 {
+    public const int SHCNE_ASSOCCHANGED = 0x08000000;
+    public const uint SHCNF_IDLIST = 0x0;
+
     [DllImport("shell32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     public static extern IntPtr SHGetFileInfo(string pszPath, uint dwFileAttributes, out ShellFileInfo psfi, uint cbFileInfo, uint uFlags);
+
+    [DllImport("shell32.dll")]
+    public static extern void SHChangeNotify(int wEventId, uint uFlags, IntPtr dwItem1, IntPtr dwItem2);
 }
