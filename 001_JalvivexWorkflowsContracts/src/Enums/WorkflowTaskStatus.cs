@@ -43,12 +43,7 @@ namespace Jalvivex.Workflows.Contracts.Enums
         /// <summary>
         /// The task was passed over and not run.
         /// </summary>
-        Skipped = 7,
-
-        // The editor's names for the states above.
-        Failed = Error,
-        Processing = Running,
-        Canceled = Cancelled
+        Skipped = 7
     }
 
 }

@@ -327,10 +327,7 @@ namespace Jalvivex.Workflows.Contracts.Services
         /// name gives one of the two without saying which.
         /// </summary>
         FileSystem = 0,
-        Service = 2,
-        /// <summary>The editor's names: Local for the browsable file system, IO for compiled output.</summary>
-        Local = FileSystem,
-        IO = CompiledWorkflows
+        Service = 2
     }
 }
 

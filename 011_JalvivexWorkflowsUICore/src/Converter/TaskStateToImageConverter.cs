@@ -26,13 +26,13 @@ public sealed class TaskStateToImageConverter : MarkupExtension, IValueConverter
         {
             switch (state)
             {
-                case WorkflowTaskStatus.Failed:
+                case WorkflowTaskStatus.Error:
                     return new BitmapImage(new(@"/Jalvivex.Workflows.UI.Core;component/Assets/Icons/alert-sign.png", UriKind.Relative));
                 case WorkflowTaskStatus.Completed:
                     return new BitmapImage(new(@"/Jalvivex.Workflows.UI.Core;component/Assets/Icons/done2.png", UriKind.Relative));
-                case WorkflowTaskStatus.Processing:
+                case WorkflowTaskStatus.Running:
                     return new BitmapImage(new(@"/Jalvivex.Workflows.UI.Core;component/Assets/Icons/progress.png", UriKind.Relative));
-                case WorkflowTaskStatus.Canceled:
+                case WorkflowTaskStatus.Cancelled:
                     return new BitmapImage(new(@"/Jalvivex.Workflows.UI.Core;component/Assets/Icons/prohibition.png", UriKind.Relative));
                 case WorkflowTaskStatus.Waiting:
                     return new BitmapImage(new Uri(@"/Jalvivex.Workflows.UI.Core;component/Assets/Icons/clockwise.png", UriKind.Relative));
@@ -78,13 +78,13 @@ public sealed class TaskStateToImageConverter : MarkupExtension, IValueConverter
             {
                 switch (state)
                 {
-                    case WorkflowTaskStatus.Failed:
+                    case WorkflowTaskStatus.Error:
                         return new BitmapImage(new(@"/Jalvivex.Workflows.UI.Core;component/Assets/Icons/alert-sign.png", UriKind.Relative));
                     case WorkflowTaskStatus.Completed:
                         return new BitmapImage(new(@"/Jalvivex.Workflows.UI.Core;component/Assets/Icons/done2.png", UriKind.Relative));
-                    case WorkflowTaskStatus.Processing:
+                    case WorkflowTaskStatus.Running:
                         return new BitmapImage(new(@"/Jalvivex.Workflows.UI.Core;component/Assets/Icons/progress.png", UriKind.Relative));
-                    case WorkflowTaskStatus.Canceled:
+                    case WorkflowTaskStatus.Cancelled:
                         return new BitmapImage(new(@"/Jalvivex.Workflows.UI.Core;component/Assets/Icons/prohibition.png", UriKind.Relative));
                     case WorkflowTaskStatus.Waiting:
                         return new BitmapImage(new(@"/Jalvivex.Workflows.UI.Core;component/Assets/Icons/clockwise.png", UriKind.Relative));

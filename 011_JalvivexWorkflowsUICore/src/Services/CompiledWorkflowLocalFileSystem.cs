@@ -16,7 +16,7 @@ namespace Jalvivex.Workflows.UI.Core.Services
         public string Name { get; } = "Local File System";
 
         public string Description { get; } = "Reflects a directory or drive on the local file system";
-        public VirtualFileSystemType Type { get; } = VirtualFileSystemType.IO;
+        public VirtualFileSystemType Type { get; } = VirtualFileSystemType.CompiledWorkflows;
 
         public IVirtualFileSystemNode GetRootNode()
         {

@@ -18,23 +18,31 @@ public class PublishTargetService(IGeneralSettingsService settingsService)
 
     private const string Extension = ".json";
 
-    private List<IVirtualFileSystem> _targets;
+    private readonly List<IVirtualFileSystem> _targets = [];
 
+    /// <summary>
+    /// Looks for targets again on each call, so assemblies loaded later add theirs; a target found
+    /// before keeps its instance and options.
+    /// </summary>
     public IReadOnlyList<IVirtualFileSystem> GetTargets()
     {
-        if (_targets == null)
+        foreach (var target in ProjectExplorerViewModel.GetFileSystems().Where(x => x.Type != VirtualFileSystemType.FileSystem))
         {
-            _targets = ProjectExplorerViewModel.GetFileSystems().Where(x => x.Type != VirtualFileSystemType.Local).ToList();
-            foreach (var target in _targets.OfType<IConfigurableVirtualFileSystem>())
+            if (_targets.Any(x => x.GetType() == target.GetType()))
+                continue;
+
+            if (target is IConfigurableVirtualFileSystem configurable)
             {
                 var json = settingsService.GetValue(Group, target.GetType().FullName, Extension);
                 var values = json == null ? [] : JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
-                foreach (var option in target.Options.Where(x => x.IsPersisted && values.ContainsKey(x.Key)))
+                foreach (var option in configurable.Options.Where(x => x.IsPersisted && values.ContainsKey(x.Key)))
                     option.Value = values[option.Key];
             }
+
+            _targets.Add(target);
         }
 
-        return _targets;
+        return _targets.ToList();
     }
 
     public IEnumerable<IWorkflowHostController> GetHostControllers() => GetTargets().OfType<IWorkflowHostController>();

@@ -24,7 +24,7 @@ namespace Jalvivex.Workflows.UI.Core.Services
         public string Name { get; } = "Ready-To-Run Package";
 
         public string Description { get; } = "Creates a Ready-To-Run package.";
-        public VirtualFileSystemType Type { get; } = VirtualFileSystemType.IO;
+        public VirtualFileSystemType Type { get; } = VirtualFileSystemType.CompiledWorkflows;
 
         public IVirtualFileSystemNode GetRootNode()
         {

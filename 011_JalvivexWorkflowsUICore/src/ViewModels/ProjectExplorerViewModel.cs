@@ -127,9 +127,9 @@ namespace Jalvivex.Workflows.UI.Core.ViewModels
                 RootDirectoryItems.Add(localFs);
                 foreach (var fileSystem in fileSystems)
                 {
-                    // Only providers reporting the Local type are shown; every other discovered
+                    // Only providers reporting the FileSystem type are shown; every other discovered
                     // provider is skipped.
-                    if (fileSystem.Type == VirtualFileSystemType.Local)
+                    if (fileSystem.Type == VirtualFileSystemType.FileSystem)
                     {
                         // Construct the user directory, expanded by default, and set its data source
                         try

@@ -69,12 +69,13 @@ public sealed class PublishViewModel : ObservableObject
 
     public INodifyCommand CloseCommand { get; }
 
-    /// <summary>Takes the workflow to publish; the first target is chosen when none is yet.</summary>
+    /// <summary>Takes the workflow to publish and lists the targets found so far; the first is chosen when none is yet.</summary>
     public void Update(IWorkflow workflow)
     {
         _workflow = workflow;
         StatusText = null;
         SelectedTarget ??= Targets.FirstOrDefault();
+        OnPropertyChanged(nameof(Targets));
         OnPropertyChanged(nameof(WorkflowName));
         PublishCommand.RaiseCanExecuteChanged();
     }
