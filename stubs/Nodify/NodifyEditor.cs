@@ -124,4 +124,28 @@ namespace Nodify.Events
 namespace Nodify.Interactivity
 {
     public class MouseGesture(MouseAction action) : System.Windows.Input.MouseGesture(action);
+
+    /// <summary>Receives the mouse buttons pressed and released over its element.</summary>
+    public class InputElementState<TElement> where TElement : UIElement
+    {
+        public InputElementState(TElement element)
+        {
+            Element = element;
+            element.AddHandler(UIElement.MouseDownEvent, new MouseButtonEventHandler((_, e) => { if (!e.Handled || ProcessHandledEvents) OnMouseDown(e); }), true);
+            element.AddHandler(UIElement.MouseUpEvent, new MouseButtonEventHandler((_, e) => { if (!e.Handled || ProcessHandledEvents) OnMouseUp(e); }), true);
+        }
+
+        public TElement Element { get; }
+
+        /// <summary>Whether events another handler already handled still reach this one.</summary>
+        public bool ProcessHandledEvents { get; set; }
+
+        protected virtual void OnMouseDown(MouseButtonEventArgs e)
+        {
+        }
+
+        protected virtual void OnMouseUp(MouseButtonEventArgs e)
+        {
+        }
+    }
 }

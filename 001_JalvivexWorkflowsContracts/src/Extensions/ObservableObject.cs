@@ -69,6 +69,11 @@ namespace Jalvivex.Workflows.Contracts.Extensions
         /// <param name="value">The value as <see cref="T"/></param>
         /// <param name="propertyName">The name of the property</param>
         /// <returns>True if the value has changed otherwise false </returns>
+        /// <summary>
+        /// The name the node-editor sample (002) sets its properties by; the same as SetField.
+        /// </summary>
+        protected bool SetProperty<T>(ref T field, T value, [CallerMemberName] string propertyName = null) => SetField(ref field, value, propertyName);
+
         protected bool SetField<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
         {
             // An unchanged value returns false before IsDirty is touched, so reassigning the same
