@@ -1,7 +1,7 @@
 // Stand-in for the Nodify node-editor controls (WPF), which the registry does not serve: only the
-// types and members the editor (011) and the calculator (002) use. The editor is a plain items
-// control whose viewport is a zoom and a top-left location; it draws no connections and offers
-// no dragging, selection or connection gestures of its own.
+// types and members the editor (011) and the calculator (002) use. The editor is a plain list box
+// whose viewport is a zoom and a top-left location; it draws no connections and offers no
+// dragging or connection gestures of its own.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -18,8 +18,14 @@ namespace Nodify
         Bottom
     }
 
-    public class NodifyEditor : ItemsControl
+    /// <summary>A list of nodes; clicking selects them (Ctrl and Shift add to the selection).</summary>
+    public class NodifyEditor : ListBox
     {
+        public NodifyEditor()
+        {
+            SelectionMode = SelectionMode.Extended;
+        }
+
         public static bool EnableDraggingContainersOptimizations { get; set; } = true;
 
         public static readonly DependencyProperty ViewportZoomProperty = DependencyProperty.Register(
