@@ -80,6 +80,21 @@ public class EditorTests
     }
 
     [Fact]
+    public void PendingUpdateIsDroppedWhenItsArchiveIsGoneOrTheUpdaterIsMissing()
+    {
+        var zip = Path.Combine(Directory.CreateTempSubdirectory("pending-").FullName, "1.0.zip");
+        PendingUpdateStore.Save(new PendingUpdate { Version = "1.0", ZipPath = zip });
+        Assert.False(SelfUpdater.ApplyPendingUpdateIfAny());
+        Assert.Null(PendingUpdateStore.Load());
+
+        File.WriteAllText(zip, "archive");
+        PendingUpdateStore.Save(new PendingUpdate { Version = "1.0", ZipPath = zip });
+        // No Updater folder beside the tests: the hand-off fails and the marker is cleared.
+        Assert.False(SelfUpdater.ApplyPendingUpdateIfAny());
+        Assert.Null(PendingUpdateStore.Load());
+    }
+
+    [Fact]
     public void OnlyAParsableHigherVersionIsNewer()
     {
         Assert.True(UpdateService.IsNewer("1.10.0", "1.9.5"));
