@@ -18,6 +18,8 @@ public sealed class UiHostBootstrapper : IHostBootstrapper
     public void Bootstrap(IHostApplicationBuilder builder)
     {
         var services = builder.Services;
+        // The program reads its settings (command line, appsettings) through the configuration manager.
+        services.AddSingleton(builder.Configuration);
         services.AddSingleton<IAssemblyLoaderService, DotNetAssemblyLoaderProxyService>();
         services.AddSingleton<IGeneralSettingsService, GeneralSettingsService>();
         services.AddSingleton<IProjectContainerService, ProjectContainerService>();
