@@ -101,7 +101,7 @@ namespace AvalonDock.Layout
 
         internal virtual IEnumerable<LayoutElement> ChildElements => [];
 
-        protected void Changed() => Root?.Manager?.Refresh();
+        internal void Changed() => Root?.Manager?.Refresh();
     }
 
     /// <summary>A collection whose items know their parent and whose changes refresh the shown layout.</summary>
@@ -111,14 +111,14 @@ namespace AvalonDock.Layout
         {
             item.Parent = owner;
             base.InsertItem(index, item);
-            owner.Root?.Manager?.Refresh();
+            owner.Changed();
         }
 
         protected override void RemoveItem(int index)
         {
             this[index].Parent = null;
             base.RemoveItem(index);
-            owner.Root?.Manager?.Refresh();
+            owner.Changed();
         }
     }
 

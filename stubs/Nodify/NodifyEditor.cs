@@ -90,11 +90,12 @@ namespace Nodify
     {
         public event ZoomEventHandler Zoom;
 
-        public static readonly DependencyProperty ViewportLocationProperty = DependencyProperty.Register(
-            nameof(ViewportLocation), typeof(Point), typeof(Minimap));
+        // The editor's viewport properties, without the editor's own change handling.
+        public static readonly DependencyProperty ViewportLocationProperty =
+            NodifyEditor.ViewportLocationProperty.AddOwner(typeof(Minimap), new PropertyMetadata(default(Point)));
 
-        public static readonly DependencyProperty ViewportZoomProperty = DependencyProperty.Register(
-            nameof(ViewportZoom), typeof(double), typeof(Minimap), new PropertyMetadata(1d));
+        public static readonly DependencyProperty ViewportZoomProperty =
+            NodifyEditor.ViewportZoomProperty.AddOwner(typeof(Minimap), new PropertyMetadata(1d));
 
         /// <summary>The shown editor's top-left canvas point, which stays in place when zooming.</summary>
         public Point ViewportLocation

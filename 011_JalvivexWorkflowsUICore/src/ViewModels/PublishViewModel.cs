@@ -20,6 +20,7 @@ public sealed class PublishViewModel : ObservableObject
     private readonly ILogger<PublishViewModel> _logger;
     private readonly PublishTargetService _targetService;
     private IWorkflow _workflow;
+    private IReadOnlyList<IVirtualFileSystem> _targets = [];
     private IVirtualFileSystem _selectedTarget;
     private bool _isPublishPopupOpen;
     private string _statusText;
@@ -34,7 +35,11 @@ public sealed class PublishViewModel : ObservableObject
 
     public EditorViewModel EditorViewModel { get; set; }
 
-    public IReadOnlyList<IVirtualFileSystem> Targets => _targetService.GetTargets();
+    public IReadOnlyList<IVirtualFileSystem> Targets
+    {
+        get => _targets;
+        private set => SetField(ref _targets, value);
+    }
 
     public IVirtualFileSystem SelectedTarget
     {
@@ -74,8 +79,8 @@ public sealed class PublishViewModel : ObservableObject
     {
         _workflow = workflow;
         StatusText = null;
+        Targets = _targetService.GetTargets();
         SelectedTarget ??= Targets.FirstOrDefault();
-        OnPropertyChanged(nameof(Targets));
         OnPropertyChanged(nameof(WorkflowName));
         PublishCommand.RaiseCanExecuteChanged();
     }
