@@ -169,7 +169,7 @@ namespace Jalvivex.Workflows.Tasks
                 };
 
             var scriptOptions = ScriptOptions.Default.AddReferences(references);
-            scriptOptions.AddImports("System.IO")
+            scriptOptions = scriptOptions.AddImports("System.IO")
                 .AddImports("System.Linq")
                 .AddImports("System.Linq.Queryable");
 

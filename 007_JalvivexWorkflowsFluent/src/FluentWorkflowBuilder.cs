@@ -118,11 +118,13 @@ public class FluentWorkflowBuilder
     public FluentWorkflowBuilder TriggerOnFileChange(string path, string filter = "*.*", string? name = null)
     {
         // Without a name, the label is built from the watched path; the filter defaults to every
-        // file.
+        // file. A file created or changed in the folder starts the run.
         var trigger = new FileTrigger
         {
             Path = path,
-            Filter = filter
+            Filter = filter,
+            OnCreateEventEnabled = true,
+            OnChangeEventEnabled = true
         };
         ((WorkflowTaskBase)trigger).Name = name ?? $"File Watch: {path}";
         _settings.Workflow.AddTriggerAsync(trigger);

@@ -35,11 +35,11 @@ public sealed class TdsServer : IDisposable
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
-    /// <summary>Listens on the port; runs the schema script on the database first when one is given.</summary>
+    /// <summary>Listens on the port; runs the schema script first when one is given and the database file is new.</summary>
     public static TdsServer Start(int port, string databaseFile, string schemaFile = null)
     {
         var server = new TdsServer(port, databaseFile);
-        if (schemaFile != null)
+        if (schemaFile != null && !File.Exists(databaseFile))
         {
             using var connection = new SqliteConnection(server._connectionString);
             connection.Open();

@@ -241,7 +241,7 @@ public class TaskTests
             Set("greeting", "hi"),
             new PutTask("inner", inner),
             new ExecuteWorkflowTask { CustomInputVariableName = "inner", DataHandoverEnabled = true, WaitForCompletion = true, MergeOutputEnabled = true },
-            new ExecuteScriptTask { Script = "return DataContext.greeting + \"!\";", CustomOutputVariableName = "script" },
+            new ExecuteScriptTask { Script = "return DataContext.greeting + Path.GetFileName(new[] { \"a/!\" }.AsQueryable().First());", CustomOutputVariableName = "script" },
             new ResolveTypeTask { TypeName = "System.Text.StringBuilder", CustomOutputVariableName = "type" },
             new ShellExecuteTask { FileName = "sh", Arguments = "-c \"echo out; exit 3\"", RedirectConsoleOutput = true, CustomOutputVariableName = "shell" },
             new GetProcessesTask { ProcessName = self.ProcessName, CustomOutputVariableName = "processes" },
@@ -382,17 +382,24 @@ public class TaskTests
     }
 
     [Fact]
-    public async Task FileTriggerFiresForAFileCreatedInTheWatchedFolder()
+    public async Task FluentFileTriggerStartsARunForACsvFileCreatedInTheWatchedFolder()
     {
         var folder = Directory.CreateTempSubdirectory("watched-").FullName;
-        var trigger = new FileTrigger { Path = folder, Filter = "*.csv", OnCreateEventEnabled = true, CustomOutputVariableName = "fired" };
-        var created = 0;
+        var record = new RecordTask("FilePath");
+        var workflow = Jalvivex.Workflows.Fluent.FluentWorkflow.Create("Watch").TriggerOnFileChange(folder, "*.csv").Build();
+        await workflow.AddTaskAsync(record);
+        var running = workflow.StartAsync();
+        for (var i = 0; record.Seen.IsEmpty && i < 150; i++)
+        {
+            File.WriteAllText(Path.Combine(folder, $"{i}.txt"), "x");
+            File.WriteAllText(Path.Combine(folder, $"{i}.csv"), "x");
+            await Task.Delay(100);
+        }
+        await workflow.StopAsync();
+        await running.WaitAsync(TimeSpan.FromSeconds(30));
 
-        var record = await RunUntilFired(trigger, 1, () => File.WriteAllText(Path.Combine(folder, $"{created++}.csv"), "x"));
-
-        var fired = Assert.IsType<FileSystemEventArgs>(Assert.Single(record.Seen.Take(1)));
-        Assert.Equal(WatcherChangeTypes.Created, fired.ChangeType);
-        Assert.EndsWith(".csv", fired.FullPath);
+        Assert.NotEmpty(record.Seen);
+        Assert.All(record.Seen, seen => Assert.EndsWith(".csv", (string)seen));
     }
 
     [Fact]
