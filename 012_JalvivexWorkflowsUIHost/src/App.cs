@@ -223,8 +223,13 @@ public sealed partial class App : Application
             var openWhat = configuration.GetValue<string>("open");
             if (!string.IsNullOrWhiteSpace(openWhat) && File.Exists(openWhat))
             {
-                windowDataContext.EditorViewModel.FileName = openWhat;
-                windowDataContext.EditorViewModel.OpenWorkflow(await File.ReadAllBytesAsync(openWhat));
+                var data = await File.ReadAllBytesAsync(openWhat);
+                // The editor's collections are bound to the view, so the open runs on the UI thread.
+                await Dispatcher.InvokeAsync(() =>
+                {
+                    windowDataContext.EditorViewModel.FileName = openWhat;
+                    windowDataContext.EditorViewModel.OpenWorkflow(data);
+                });
             }
 
             var paths = configuration.GetValue<string>("loadassembliesfrom");

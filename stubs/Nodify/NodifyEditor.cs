@@ -1,7 +1,8 @@
 // Stand-in for the Nodify node-editor controls (WPF), which the registry does not serve: only the
 // types and members the editor (011) and the calculator (002) use. The editor is a plain list box
-// whose viewport is a zoom and a top-left location; it draws no connections and offers no
-// dragging or connection gestures of its own.
+// that draws its items through its viewport (a zoom and a top-left location); it draws no
+// connections and offers no dragging or connection gestures of its own.
+using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -24,6 +25,32 @@ namespace Nodify
         public NodifyEditor()
         {
             SelectionMode = SelectionMode.Extended;
+            // The items are drawn through the viewport, so the picture agrees with MouseLocation.
+            var items = new FrameworkElementFactory(typeof(ItemsPresenter));
+            items.SetValue(RenderTransformProperty, new TemplateBindingExtension(ViewportTransformProperty));
+            var root = new FrameworkElementFactory(typeof(Border));
+            root.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(BackgroundProperty));
+            root.SetValue(ClipToBoundsProperty, true);
+            root.AppendChild(items);
+            Template = new ControlTemplate(typeof(NodifyEditor)) { VisualTree = root };
+        }
+
+        public static new readonly DependencyProperty SelectedItemsProperty = DependencyProperty.Register(
+            nameof(SelectedItems), typeof(IList), typeof(NodifyEditor), new PropertyMetadata(null));
+
+        /// <summary>A list the editor keeps in step with its selection.</summary>
+        public new IList SelectedItems
+        {
+            get => (IList)GetValue(SelectedItemsProperty);
+            set => SetValue(SelectedItemsProperty, value);
+        }
+
+        protected override void OnSelectionChanged(SelectionChangedEventArgs e)
+        {
+            base.OnSelectionChanged(e);
+            if (SelectedItems is not { } selected) return;
+            foreach (var item in e.RemovedItems) selected.Remove(item);
+            foreach (var item in e.AddedItems) if (!selected.Contains(item)) selected.Add(item);
         }
 
         public static bool EnableDraggingContainersOptimizations { get; set; } = true;
@@ -55,8 +82,13 @@ namespace Nodify
             set => SetValue(ViewportLocationProperty, value);
         }
 
+        private static readonly DependencyPropertyKey ViewportTransformPropertyKey = DependencyProperty.RegisterReadOnly(
+            nameof(ViewportTransform), typeof(Transform), typeof(NodifyEditor), new PropertyMetadata(Transform.Identity));
+
+        public static readonly DependencyProperty ViewportTransformProperty = ViewportTransformPropertyKey.DependencyProperty;
+
         /// <summary>Maps canvas coordinates to editor pixels.</summary>
-        public Transform ViewportTransform { get; private set; } = Transform.Identity;
+        public Transform ViewportTransform => (Transform)GetValue(ViewportTransformProperty);
 
         /// <summary>The mouse position in canvas coordinates.</summary>
         public Point MouseLocation { get; private set; }
@@ -79,7 +111,7 @@ namespace Nodify
         {
             var editor = (NodifyEditor)d;
             var zoom = editor.ViewportZoom;
-            editor.ViewportTransform = new MatrixTransform(zoom, 0, 0, zoom, -editor.ViewportLocation.X * zoom, -editor.ViewportLocation.Y * zoom);
+            editor.SetValue(ViewportTransformPropertyKey, new MatrixTransform(zoom, 0, 0, zoom, -editor.ViewportLocation.X * zoom, -editor.ViewportLocation.Y * zoom));
         }
     }
 

@@ -282,6 +282,8 @@ public partial class WorkflowEditorControl : UserControl
         if (DataContext is EditorViewModel viewModel)
         {
             viewModel.OperationsMenu.OpenAt(Editor.MouseLocation, null);
+            var mouse = Mouse.GetPosition(Editor);
+            OperationsMenuView.Margin = new Thickness(mouse.X, mouse.Y, 0, 0);
             OperationsMenuView.SearchText.Focus();
         }
     }
@@ -311,6 +313,11 @@ public partial class WorkflowEditorControl : UserControl
     {
         IsPanning = false;
         Editor.ReleaseMouseCapture();
+        // A right click on the empty editor, not on a node, opens the task menu at the mouse.
+        if (ItemsControl.ContainerFromElement(Editor, Editor.InputHitTest(e.GetPosition(Editor)) as DependencyObject) is null)
+        {
+            OpenOperationsMenu();
+        }
     }
 
     private void WorkflowEditorControl_OnPreviewKeyDown(object sender, KeyEventArgs e)
