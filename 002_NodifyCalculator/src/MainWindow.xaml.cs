@@ -15,9 +15,13 @@ public partial class MainWindow : Window
     {
         var main = new EditorViewModel { Name = ProjectManager.ProjectName };
         main.OnOpenInnerCalculator += OpenInnerCalculator;
+        // The project's saved flow comes back into the main editor.
+        GraphStore.Load(main.Calculator);
         Editors.Add(main);
         InitializeComponent();
     }
+
+    private void Save_Click(object sender, RoutedEventArgs e) => GraphStore.Save(Editors[0].Calculator);
 
     public ObservableCollection<EditorViewModel> Editors { get; } = [];
 
