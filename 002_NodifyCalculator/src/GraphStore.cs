@@ -32,6 +32,8 @@ public static class GraphStore
             };
             if (op is SystemOperationViewModel system)
                 data.SystemOp = system.SystemOperationType.ToString();
+            if (op is AuthOperationViewModel)
+                data.SystemOp = nameof(SystemOperations.AUTH);
             if (op is APIOperationViewModel api)
             {
                 // The API node's type is its HTTP method.
