@@ -165,6 +165,7 @@ namespace Jalvivex.Workflows.Tasks
                     typeof(Path).CreateMetadataReference()
                     , typeof(RuntimeBinderException).CreateMetadataReference()
                     , typeof(Queryable).CreateMetadataReference()
+                    , typeof(Enumerable).CreateMetadataReference()
                     , typeof(DynamicAttribute).CreateMetadataReference()
                 };
 

@@ -241,7 +241,7 @@ public class TaskTests
             Set("greeting", "hi"),
             new PutTask("inner", inner),
             new ExecuteWorkflowTask { CustomInputVariableName = "inner", DataHandoverEnabled = true, WaitForCompletion = true, MergeOutputEnabled = true },
-            new ExecuteScriptTask { Script = "return DataContext.greeting + Path.GetFileName(new[] { \"a/!\" }.AsQueryable().First());", CustomOutputVariableName = "script" },
+            new ExecuteScriptTask { Script = "return DataContext.greeting + Path.GetFileName(new[] { \"b\", \"a/!\" }.Where(x => x.Contains('/')).First());", CustomOutputVariableName = "script" },
             new ResolveTypeTask { TypeName = "System.Text.StringBuilder", CustomOutputVariableName = "type" },
             new ShellExecuteTask { FileName = "sh", Arguments = "-c \"echo out; exit 3\"", RedirectConsoleOutput = true, CustomOutputVariableName = "shell" },
             new GetProcessesTask { ProcessName = self.ProcessName, CustomOutputVariableName = "processes" },
