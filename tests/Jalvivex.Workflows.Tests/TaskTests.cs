@@ -346,7 +346,12 @@ public class TaskTests
     {
         var workflow = new Workflow();
         await workflow.AddTriggerAsync(trigger);
-        var record = new RecordTask("fired");
+        return await RunUntilFired(workflow, "fired", times, poke);
+    }
+
+    private static async Task<RecordTask> RunUntilFired(IWorkflow workflow, string variable, int times, Action poke = null)
+    {
+        var record = new RecordTask(variable);
         await workflow.AddTaskAsync(record);
         var running = workflow.StartAsync();
         for (var i = 0; record.Seen.Count < times && i < 150; i++)
@@ -385,18 +390,14 @@ public class TaskTests
     public async Task FluentFileTriggerStartsARunForACsvFileCreatedInTheWatchedFolder()
     {
         var folder = Directory.CreateTempSubdirectory("watched-").FullName;
-        var record = new RecordTask("FilePath");
         var workflow = Jalvivex.Workflows.Fluent.FluentWorkflow.Create("Watch").TriggerOnFileChange(folder, "*.csv").Build();
-        await workflow.AddTaskAsync(record);
-        var running = workflow.StartAsync();
-        for (var i = 0; record.Seen.IsEmpty && i < 150; i++)
+        var written = 0;
+
+        var record = await RunUntilFired(workflow, "FilePath", 1, () =>
         {
-            File.WriteAllText(Path.Combine(folder, $"{i}.txt"), "x");
-            File.WriteAllText(Path.Combine(folder, $"{i}.csv"), "x");
-            await Task.Delay(100);
-        }
-        await workflow.StopAsync();
-        await running.WaitAsync(TimeSpan.FromSeconds(30));
+            File.WriteAllText(Path.Combine(folder, $"{written}.txt"), "x");
+            File.WriteAllText(Path.Combine(folder, $"{written++}.csv"), "x");
+        });
 
         Assert.NotEmpty(record.Seen);
         Assert.All(record.Seen, seen => Assert.EndsWith(".csv", (string)seen));
