@@ -102,9 +102,9 @@ public class CalculatorViewModel : ObservableObject
             {
                 x.Input.WhenRemoved(RemoveConnection);
 
-                // Ids come from the count after the add, so the first node gets "2"; deleting
-                // nodes lowers the count and a later node can reuse an id that is still in use.
-                if(!IsLoading) x.NodeId = (this.Operations.Count + 1).ToString();
+                // Ids come from the count after the add, so the first node gets "2"; a new id is
+                // also kept above every numeric id still held by another node.
+                if(!IsLoading) x.NodeId = (Math.Max(this.Operations.Count, this.Operations.Where(o => o != x).Select(o => int.TryParse(o.NodeId, out var n) ? n : 0).DefaultIfEmpty(0).Max()) + 1).ToString();
 
                 Debug.WriteLine("Currently adding the node with node id : " + x.NodeId + " , Title : " + x.Title);
 
@@ -232,10 +232,10 @@ public class CalculatorViewModel : ObservableObject
 
             Connections.Add(new ConnectionViewModel
             {
-                Input = input, Output = output, InputNodeId = source.Operation.NodeId,
-                OutputNodeId = target.Operation.NodeId
+                Input = input, Output = output, InputNodeId = output.Operation.NodeId,
+                OutputNodeId = input.Operation.NodeId
             });
-            Debug.WriteLine("Creating a connection between input node id: " + source.Operation.NodeId + " and :" + target.Operation.NodeId);
+            Debug.WriteLine("Creating a connection between input node id: " + output.Operation.NodeId + " and :" + input.Operation.NodeId);
         }
     }
 
@@ -414,12 +414,12 @@ public class CalculatorViewModel : ObservableObject
         ConnectorViewModel copyInput = null;
         ConnectorViewModel otherConnector = null;
 
-        if (c.Input.IsCopyConnector)
+        if (c.Input.IsCopyConnector && c.Input.IsInput)
         {
             copyInput = c.Input;
             otherConnector = c.Output;
         }
-        else if (c.Output.IsCopyConnector)
+        else if (c.Output.IsCopyConnector && c.Output.IsInput)
         {
             copyInput = c.Output;
             otherConnector = c.Input;

@@ -54,8 +54,7 @@ public static class GraphStore
             graph.Nodes.Add(data);
         }
 
-        // InputNodeId is the node the link's data comes from, as CreateConnection records it for a
-        // link drawn from an output.
+        // InputNodeId is the node the link's data comes from, as CreateConnection records it.
         foreach (var connection in calculator.Connections)
         {
             graph.Connections.Add(new ConnectionData
