@@ -448,11 +448,18 @@ public class OperationsMenuViewModel : ObservableObject
                 // Save to database
                 SaveSwaggerNodesToDb(swaggerNodes, swaggerFileName);
 
-                foreach (var node in swaggerNodes)
+                foreach (var old in SwaggerOperations.ToList())
                 {
-                    // New nodes go into all three lists so they are available at once, without
+                    AvailableOperations.Remove(old);
+                    MenuAvailableOperations.Remove(old);
+                }
+                SwaggerOperations.Clear();
+                LoadSwaggerNodesFromDb();
+
+                foreach (var node in SwaggerOperations)
+                {
+                    // Stored nodes go into all three lists so they are available at once, without
                     // reopening the menu.
-                    SwaggerOperations.Add(node);
                     AvailableOperations.Add(node);
                     MenuAvailableOperations.Add(node);
                 }
@@ -583,8 +590,8 @@ public class OperationsMenuViewModel : ObservableObject
                 if (string.IsNullOrEmpty(className) || properties == null || properties.Count == 0)
                     continue;
 
-                // Generate model file and register it (skip if already created in this import)
-                if (createdModels.Add(className))
+                // Generate model file and register it (skip if already created or already listed)
+                if (createdModels.Add(className) && !AvailableModels.Any(m => m.Title == className))
                 {
                     GenerateModelFromSchema(className, itemSchema);
 
