@@ -126,7 +126,7 @@ namespace Jalvivex.Workflows.Tasks
                     {
                         _isCurrentlyRunning = false;
                     }
-                }, CancellationToken);
+                }, CancellationToken).ContinueWith(_ => { _isCurrentlyRunning = false; }, TaskContinuationOptions.OnlyOnCanceled);
             }
         }
 
