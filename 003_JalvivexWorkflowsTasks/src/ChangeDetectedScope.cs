@@ -65,7 +65,7 @@ namespace Jalvivex.Workflows.Tasks
                     // Deserializing into the current value's type lets Equals compare like with
                     // like. For example, a saved 5 and a resolved 5 are equal and the branch is
                     // skipped, while a resolved 6 runs the branch and saves 6.
-                    lastRunExpressionValue = JsonConvert.DeserializeObject(persistedJson, expressionValue.GetType(), jsonSettings);
+                    lastRunExpressionValue = JsonConvert.DeserializeObject(persistedJson, expressionValue?.GetType() ?? typeof(object), jsonSettings);
                 }
                 catch (Exception)
                 {
@@ -73,7 +73,7 @@ namespace Jalvivex.Workflows.Tasks
                 }
             }
 
-            if (!(lastRunExpressionValue.Equals(expressionValue)))
+            if (!(Object.Equals(lastRunExpressionValue, expressionValue)))
             {
                 branchContext = await DoExecuteScopeBranchAsync(context);
                 var jsonSettings = Workflow.GetJsonSerializerSettings();
