@@ -94,12 +94,12 @@ public class CreateAuthenticationHeadersTask : ExpressionWorkflowTaskBase
         using var httpClient = new HttpClient();
         // The resolved Authority must be an absolute URI, otherwise the Uri constructor throws
         // UriFormatException.
-        httpClient.BaseAddress = new Uri(ResolveExpression<string>());
+        var authority = ResolveExpression<string>();
+        httpClient.BaseAddress = new Uri(authority.EndsWith("/") ? authority : authority + "/");
         
-        // The leading slash makes this path relative to the host root. An Authority of host plus
-        // '/tenant' is therefore queried at host plus '/.well-known/openid-configuration', and the
-        // '/tenant' part is not kept.
-        var oidResponse = new HttpRequestMessage(HttpMethod.Get, "/.well-known/openid-configuration");
+        // The path is relative to the Authority, so an Authority of host plus '/tenant' is queried
+        // at host plus '/tenant/.well-known/openid-configuration'.
+        var oidResponse = new HttpRequestMessage(HttpMethod.Get, ".well-known/openid-configuration");
         var oidResult = await httpClient.SendAsync(oidResponse, CancellationToken);
         
         // A non-success status from discovery throws HttpRequestException before any credentials
@@ -141,11 +141,17 @@ public class CreateAuthenticationHeadersTask : ExpressionWorkflowTaskBase
             // The same client and CancellationToken are used, so cancelling the workflow also
             // stops the token request.
             var tokenResponse = await httpClient.SendAsync(requestMessage, CancellationToken);
+            tokenResponse.EnsureSuccessStatusCode();
             var tokenParsedJson = JsonNode.Parse(await tokenResponse.Content.ReadAsStringAsync());
             
             if (tokenParsedJson != null)
             {
                 var jsonToken = tokenParsedJson["access_token"]?.ToString();
+                if (string.IsNullOrEmpty(jsonToken))
+                {
+                    Logger.LogError("Token response contains no access_token.");
+                    throw new Exception("Token response contains no access_token.");
+                }
                 // The value is a one-element array holding 'Bearer', a space and the token text,
                 // stored under the Authorization key.
                 httpCustomHeader.Headers["Authorization"] = new[] { $"Bearer {jsonToken}" };
