@@ -97,6 +97,8 @@ namespace Jalvivex.Workflows.Tasks
                 Console.WriteLine(vResult);
                 if (Color != null)
                     Console.ResetColor();
+                if (UseVsDebugOutput)
+                    System.Diagnostics.Debug.WriteLine(vResult);
 
                 // LogLevel.None skips the logger but still writes to the console. A null value is
                 // logged as a null message rather than the text "null".
