@@ -118,12 +118,13 @@ namespace Jalvivex.Workflows.Tasks
         private async Task WaitTasks(List<Task> tasks)
         {
             // Each finished task is removed as it completes; the loop leaves when all are done or
-            // when a stop or cancellation is seen, without awaiting the rest, and Task.WhenAny
-            // hands back a faulted task without rethrowing its exception.
+            // when a stop or cancellation is seen, without awaiting the rest; Task.WhenAny
+            // hands back a faulted task without rethrowing, so it is awaited to surface the exception.
             while (tasks.Any() && !StopSignalReceived && !CancellationToken.IsCancellationRequested)
             {
                 var task = await Task.WhenAny(tasks);
                 tasks.Remove(task);
+                await task;
                 task.Dispose();
             }
         }
