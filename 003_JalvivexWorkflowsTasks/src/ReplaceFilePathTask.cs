@@ -68,11 +68,11 @@ namespace Jalvivex.Workflows.Tasks
         /// <inheritdoc/>
         protected override Task<bool> DoAsync(IWorkflowDataContext context)
         {
-            // Get the new path from the expression or input - Prefer the expression
+            // Get the file name from the input or expression - Prefer the input
             var name = Path.GetFileName(
-                ResolveExpression<string>(true) ??
                 GetInput<FileInfo>(context)?.FullName ??
-                GetInput<string>(context)
+                GetInput<string>(context) ??
+                ResolveExpression<string>(true)
             );
             // Path.Combine places the file name under the resolved New Path; for example, a folder
             // D:\out and a name a.txt give D:\out\a.txt.
