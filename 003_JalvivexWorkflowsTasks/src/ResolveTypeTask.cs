@@ -122,7 +122,7 @@ namespace Jalvivex.Workflows.Tasks
             }
 
             Logger.LogError("Task {Task} - No type name found to resolve (intense search)", this);
-            return Task.FromResult(true);
+            return Task.FromResult(false);
         }
 
         /// <summary>
@@ -210,7 +210,7 @@ namespace Jalvivex.Workflows.Tasks
             }
 
             Logger.LogError("Task {Task} - No type name found to resolve (intense search)", this);
-            return Task.FromResult(true);
+            return Task.FromResult(false);
         }
 
         /// <inheritdoc/>
