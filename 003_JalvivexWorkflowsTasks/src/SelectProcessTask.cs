@@ -123,7 +123,7 @@ namespace Jalvivex.Workflows.Tasks
                     localContext.Set(processes, "processes");
 
                     // Loop through the processes
-                    var list = processes.Where(x => x.MainWindowHandle != IntPtr.Zero && x.ProcessName.ToLower().StartsWith(ProcessName.ToLower())).ToArray();
+                    var list = processes.Where(x => x.MainWindowHandle != IntPtr.Zero && x.ProcessName.ToLower().StartsWith((ProcessName ?? String.Empty).ToLower())).ToArray();
                     // The first candidate whose query yields a boolean true is selected; a
                     // non-boolean result counts as no match. The query sees the cloned context,
                     // while the output goes to the original context.
@@ -199,8 +199,8 @@ namespace Jalvivex.Workflows.Tasks
                     // Take action depending on the value of justExtractHandle
                     if (JustExtractHandle)
                     {
-                        SetOutput(context, process.MainWindowHandle);
-                        process.Dispose();
+                        SetOutput(context, process?.MainWindowHandle ?? IntPtr.Zero);
+                        process?.Dispose();
                     }
                     else
                     {
