@@ -328,7 +328,7 @@ namespace Jalvivex.Workflows.Tasks
             }
 
             // Create the SMTP client
-            var client = new SmtpClient
+            using var client = new SmtpClient
             {
                 Port = Resolve<int>(Port),
                 Host = Resolve<string>(Host),
