@@ -70,6 +70,7 @@ public sealed class SendMailViaGraphDelegatedTask : ExpressionWorkflowTaskBase
     /// treats 0 or less as no limit.
     /// </summary>
     private int _deviceCodeTimeoutSeconds = 300;
+    private CancellationTokenSource _deviceCodeCts;
 
     [Category("0 - Task Specific"), DisplayName("Client Id"), Description("The application (client) id of the registered Entra ID app. Must allow personal Microsoft accounts and public client flows")]
     public string ClientId { get => _clientId; set => SetField(ref _clientId, value); }
@@ -290,6 +291,8 @@ public sealed class SendMailViaGraphDelegatedTask : ExpressionWorkflowTaskBase
         }
         finally
         {
+            _deviceCodeCts?.Dispose();
+            _deviceCodeCts = null;
             AuthLock.Release();
         }
     }
@@ -306,6 +309,7 @@ public sealed class SendMailViaGraphDelegatedTask : ExpressionWorkflowTaskBase
         // The timer starts when the source is created, so the countdown begins as ExecuteAsync is
         // invoked and covers the whole polling period.
         var cts = new CancellationTokenSource(TimeSpan.FromSeconds(DeviceCodeTimeoutSeconds));
+        _deviceCodeCts = cts;
         return cts.Token;
     }
 
