@@ -363,12 +363,13 @@ namespace Jalvivex.Workflows.Tasks
 
             // IsSuccess is true only for exit code 0; for example, exit code 1 gives IsSuccess
             // false with ExitCode 1.
+            var hasExited = process.HasExited;
             var processResult = new ProcessExecutionResult()
             {
-                ExitCode = process.ExitCode,
+                ExitCode = hasExited ? process.ExitCode : default,
                 Output = outputBuilder.ToString(),
                 Error = errorBuilder.ToString(),
-                IsSuccess = process.ExitCode == 0,
+                IsSuccess = hasExited && process.ExitCode == 0,
                 AutoDisposeEnabled = this.AutoDispose,
                 Process = process,
             };
@@ -384,9 +385,14 @@ namespace Jalvivex.Workflows.Tasks
             // disposed process.
             if (AutoDispose)
             {
-                await DoExecuteChildrenTasksAsync(context, false, false);
-
-                process?.Dispose();
+                try
+                {
+                    await DoExecuteChildrenTasksAsync(context, false, false);
+                }
+                finally
+                {
+                    process?.Dispose();
+                }
 
                 // Returning false here will signal the engine _not_ to execute any other children tasks because we've already done that by manually calling
                 // DoExecuteChildrenTasksAsync.
