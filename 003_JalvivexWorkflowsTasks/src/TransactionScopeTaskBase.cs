@@ -124,9 +124,8 @@ namespace Jalvivex.Workflows.Tasks
                 return null;
             }
 
-            // When DoNotCreateIsolatedVariableScope is set, this block is skipped, the
-            // scopedContext argument is not read, and the branch runs on the caller's context
-            // itself.
+            // When DoNotCreateIsolatedVariableScope is set, the scopedContext argument is merged
+            // into the caller's context, and the branch runs on the caller's context itself.
             if (!DoNotCreateIsolatedVariableScope)
             {
                 var parent = context;
@@ -137,6 +136,10 @@ namespace Jalvivex.Workflows.Tasks
                 {
                     context.MergeFrom(scopedContext);
                 }
+            }
+            else if (scopedContext != null)
+            {
+                context.MergeFrom(scopedContext);
             }
 
             // Only slot 0 runs here; the returned context is the one the branch wrote to, which
