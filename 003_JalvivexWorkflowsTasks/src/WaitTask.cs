@@ -52,7 +52,8 @@ namespace Jalvivex.Workflows.Tasks
             var random = new Random(Guid.NewGuid().GetHashCode());
             // Random.Next excludes its upper bound: Interval 1000 and Tolerance 100 give a delay
             // from 900 to 1099 ms, while Tolerance 0 skips the draw and waits exactly Interval.
-            var rnd = Tolerance == 0 ? Interval : random.Next(Interval - Tolerance, Interval + Tolerance);
+            var tolerance = Math.Max(0, Tolerance);
+            var rnd = Math.Max(0, tolerance == 0 ? Interval : random.Next(Interval - tolerance, Interval + tolerance));
             // Cancellation ends the wait with an exception, so the debug line below is logged only
             // after a full wait.
             await Task.Delay(rnd, CancellationToken);
