@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using Jalvivex.Workflows.Contracts;
@@ -48,7 +49,10 @@ public sealed class CronTrigger : WorkflowTaskPeriodicTriggerBase
             // Configure Quartz logging with Microsoft.Extensions.Logging
             LogContext.SetCurrentLogProvider(GetLoggerFactory());
             
-            _schedulerFactory = new StdSchedulerFactory();
+            _schedulerFactory = new StdSchedulerFactory(new NameValueCollection
+            {
+                ["quartz.scheduler.instanceName"] = $"CronTrigger-{Identifier}-{Guid.NewGuid():N}"
+            });
             _scheduler = await _schedulerFactory.GetScheduler().ConfigureAwait(false);
             
             if (_scheduler != null)
@@ -194,10 +198,11 @@ internal sealed class CronTriggerJob : IJob
         }
         catch (Exception)
         {
-            // We need to surround with a try-catch, because Quartz would suppress any errors otherwise
+            // Rethrown so Quartz logs the error for this firing
+            throw;
         }
 
-        // Exceptions from Trigger are swallowed, so one failed firing leaves the schedule running.
+        // A failed firing is reported to Quartz and leaves the schedule running.
         return Task.CompletedTask;
     }
 }
