@@ -182,8 +182,9 @@ public sealed class FileTrigger : WorkflowTaskTriggerBase
             _watcher.Created -= _watcher_SomethingHappened;
             _watcher.Renamed -= _watcher_SomethingHappened;
 
-            // The watcher field still holds the disposed instance afterwards.
+            // The watcher field is cleared after the instance is disposed.
             _watcher?.Dispose();
+            _watcher = null;
         }
 
         return Task.FromResult(false);
