@@ -88,6 +88,7 @@ namespace Jalvivex.Workflows.Triggers
                     catch (OperationCanceledException)
                     {
                         Logger.LogWarning("Execution of trigger '{Trigger}' has been cancelled.", this);
+                        break;
                     }
                     catch (Exception ex)
                     {
