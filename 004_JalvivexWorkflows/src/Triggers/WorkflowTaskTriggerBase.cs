@@ -66,6 +66,7 @@ namespace Jalvivex.Workflows.Triggers
         public virtual void Trigger(bool avoidResetStates = false, IWorkflowDataContext context = null)
         {
             Logger.LogDebug("Trigger received from '{Trigger}'", this);
+            bool skipped = false;
 
             try
             {
@@ -82,7 +83,21 @@ namespace Jalvivex.Workflows.Triggers
                 }
                 else
                 {
-                    TriggerSynchronously(avoidResetStates, context);
+                    skipped = !Monitor.TryEnter(_lock);
+                    if (skipped)
+                    {
+                        Logger.LogDebug("{Trigger} is already executing -> Skipping", this);
+                        return;
+                    }
+
+                    try
+                    {
+                        TriggerSynchronously(avoidResetStates, context);
+                    }
+                    finally
+                    {
+                        Monitor.Exit(_lock);
+                    }
                 }
 
                 // Raise an event that the trigger has been completed
@@ -96,7 +111,10 @@ namespace Jalvivex.Workflows.Triggers
             {
                 // IsRunning is cleared even after an error; in asynchronous mode this happens
                 // while the children may still be running.
-                IsRunning = false;
+                if (!skipped)
+                {
+                    IsRunning = false;
+                }
             }
         }
         
