@@ -57,6 +57,7 @@ namespace Jalvivex.Workflows
         public Workflow(ILoggerFactory loggerFactory)
         {
             _version = 2;
+            _globalVariableSpace = WorkflowDataContext.Create(this);
             SetStartTask();
             UseLoggerFactory(loggerFactory);
         }
@@ -522,6 +523,10 @@ namespace Jalvivex.Workflows
                         try
                         {
                             return s.GetTypes();
+                        }
+                        catch (System.Reflection.ReflectionTypeLoadException ex)
+                        {
+                            return ex.Types;
                         }
                         catch (Exception)
                         {
