@@ -51,7 +51,7 @@ public class WorkflowDataContext : IWorkflowDataContext
     public object this[Type type]
     {
         get => Get(type);
-        set => Set(value);
+        set => Set(value, CreateKey(type, null));
     }
 
     public Guid SessionIdentifier
