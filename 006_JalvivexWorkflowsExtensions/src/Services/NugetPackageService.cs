@@ -116,6 +116,7 @@ namespace Jalvivex.Workflows.Extensions.Services
                 {
                     _logger.LogInformation($"Installing package '{packageToInstall.Id}' ...");
                     PackageReaderBase packageReader;
+                    DownloadResourceResult downloadResult = null;
                     // A null result means the package is not yet extracted under packageFolder
                     // with side-by-side paths (id.version).
                     var installedPath = pathResolver.GetInstalledPath(packageToInstall);
@@ -125,7 +126,7 @@ namespace Jalvivex.Workflows.Extensions.Services
                         try
                         {
                             var downloadResource = await packageToInstall.Source.GetResourceAsync<DownloadResource>(CancellationToken.None);
-                            var downloadResult = await downloadResource.GetDownloadResourceResultAsync(
+                            downloadResult = await downloadResource.GetDownloadResourceResultAsync(
                                 packageToInstall,
                                 new PackageDownloadContext(cacheContext),
                                 packageFolder, // package folder where package is downloaded to
@@ -147,6 +148,7 @@ namespace Jalvivex.Workflows.Extensions.Services
                         catch (Exception e)
                         {
                             _logger.LogWarning(e, $"Unable to download and extract {packageToInstall.Id}");
+                            downloadResult?.Dispose();
                             // A failed download skips just this package, so the result may lack
                             // some dependencies without any error reaching the caller.
                             continue;
@@ -199,6 +201,9 @@ namespace Jalvivex.Workflows.Extensions.Services
 
                         _logger.LogDebug(string.Join("\n", assemblies));
                     }
+
+                    packageReader.Dispose();
+                    downloadResult?.Dispose();
                 }
             }
 
@@ -213,10 +218,11 @@ namespace Jalvivex.Workflows.Extensions.Services
             var packageSourceProvider = new PackageSourceProvider(packageSettings);
 
             // The source argument is matched against both the feed URL and the feed name, ignoring
-            // case; a null source matches nothing and ends up in the exception.
+            // case; a null source takes the first enabled feed.
             var pkgSource = packageSourceProvider
                 .LoadPackageSources()
                 .FirstOrDefault(s =>
+                    (source == null && s.IsEnabled) ||
                     StringComparer.OrdinalIgnoreCase.Equals(s.Source, source) ||
                     StringComparer.OrdinalIgnoreCase.Equals(s.Name, source));
 
@@ -262,8 +268,15 @@ namespace Jalvivex.Workflows.Extensions.Services
                     {
                         // Each dependency is resolved only at its range's lowest version, which is
                         // the version Lowest resolution later prefers; a range without a lower
-                        // bound gives a null MinVersion.
-                        await GetPackageDependencies(new PackageIdentity(dependency.Id, dependency.VersionRange.MinVersion), framework, cacheContext, logger, repositories, availablePackages);
+                        // bound uses the best match this source offers.
+                        var dependencyVersion = dependency.VersionRange.MinVersion;
+                        if (dependencyVersion == null)
+                        {
+                            var candidates = await dependencyInfoResource.ResolvePackages(dependency.Id, framework, cacheContext, logger, CancellationToken.None);
+                            dependencyVersion = dependency.VersionRange.FindBestMatch(candidates.Select(c => c.Version));
+                            if (dependencyVersion == null) continue;
+                        }
+                        await GetPackageDependencies(new PackageIdentity(dependency.Id, dependencyVersion), framework, cacheContext, logger, repositories, availablePackages);
                     }
                 }
             }
