@@ -191,8 +191,21 @@ public class NugetPackageServiceAdvanced : INugetPackageService
         List<IPackageSearchMetadata>? metadataList = await GetPackageMetadataAsync(metadataResource, packageId, noCache: false, cancellationToken);
         if (metadataList == null || !metadataList.Any())
         {
-            // The first lookup uses cached metadata and excludes prereleases and unlisted
-            // versions, so a dependency published only as a prerelease ends here.
+            // The cached lookup found nothing: refresh from the source, then fall back to
+            // prerelease versions for a dependency that is published only as a prerelease.
+            metadataList = await GetPackageMetadataAsync(metadataResource, packageId, noCache: true, cancellationToken);
+            if (!metadataList.Any())
+            {
+                using SourceCacheContext prereleaseCache = new() { NoCache = true, DirectDownload = true };
+                IEnumerable<IPackageSearchMetadata>? prereleaseMetadata = await metadataResource.GetMetadataAsync(
+                    packageId, includePrerelease: true, includeUnlisted: false, prereleaseCache,
+                    NullLogger.Instance, cancellationToken);
+                metadataList = prereleaseMetadata?.ToList() ?? new List<IPackageSearchMetadata>();
+            }
+        }
+
+        if (!metadataList.Any())
+        {
             throw new Exception($"No metadata found for dependency package '{packageId}'.");
         }
 
