@@ -17,7 +17,7 @@ public class VisualStudioProjectService : IVisualStudioProjectService
     {
         // The project folder comes from the file path, so relative output paths and the version
         // search resolve next to the file.
-        return await ReadAsync(File.ReadAllBytes(fileName), Path.GetDirectoryName(fileName),
+        return await ReadAsync(File.ReadAllBytes(fileName), Path.GetDirectoryName(Path.GetFullPath(fileName)),
             cancellationToken);
     }
 
