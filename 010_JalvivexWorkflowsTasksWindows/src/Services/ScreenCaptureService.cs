@@ -64,14 +64,14 @@ public class ScreenCaptureService
 
     public async Task CaptureWindowToFileAsync(IntPtr handle, string filename, ImageFormat format, bool useGreyScale = false)
     {
-        var image = await CaptureWindowAsync(handle, useGreyScale);
+        using var image = await CaptureWindowAsync(handle, useGreyScale);
 
         image.Save(filename, format);
     }
 
     public async Task CaptureScreenToFileAsync(string filename, ImageFormat format, bool useGreyScale = false)
     {
-        var image = await CaptureScreenAsync(useGreyScale);
+        using var image = await CaptureScreenAsync(useGreyScale);
         image.Save(filename, format);
     }
 
