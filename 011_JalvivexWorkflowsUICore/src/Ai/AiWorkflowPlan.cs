@@ -99,8 +99,8 @@ namespace Jalvivex.Workflows.UI.Core.Ai
         public bool HasWorkflowRename => !string.IsNullOrWhiteSpace(WorkflowName);
 
         /// <summary>
-        /// Connections alone count as a change, yet HasPlanMembers never looks for "connections",
-        /// so a reply holding only connections is not unwrapped from a wrapper object.
+        /// Connections alone count as a change, and HasPlanMembers looks for "connections",
+        /// so a reply holding only connections is unwrapped from a wrapper object.
         /// </summary>
         [JsonIgnore]
         public bool HasChanges =>
@@ -196,6 +196,8 @@ namespace Jalvivex.Workflows.UI.Core.Ai
             // marks the object as a plan, so "tasks": [] at the top level stops any unwrapping.
             return token != null &&
                    (token["tasks"] != null ||
+                    token["connections"] != null ||
+                    token["question"] != null ||
                     token["updates"] != null ||
                     token["removeTasks"] != null ||
                     token["removeConnections"] != null ||
