@@ -37,6 +37,8 @@ public partial class WorkflowEditorControl : UserControl
         Unloaded += OnUnloaded;
     }
 
+    private Window? _window;
+
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
         // Handlers are attached on Loaded and detached on Unloaded, so a control that is reloaded
@@ -60,10 +62,11 @@ public partial class WorkflowEditorControl : UserControl
         // the editor a real size.
         FitToView();
 
-        var window = Window.GetWindow(this);
-        if (window is not null)
+        _window = Window.GetWindow(this);
+        if (_window is not null)
         {
-            window.Deactivated += Window_Deactivated;
+            _window.Deactivated -= Window_Deactivated;
+            _window.Deactivated += Window_Deactivated;
         }
     }
 
@@ -83,10 +86,10 @@ public partial class WorkflowEditorControl : UserControl
             vm.FitToViewRequested -= OnFitToViewRequested;
         }
 
-        var window = Window.GetWindow(this);
-        if (window is not null)
+        if (_window is not null)
         {
-            window.Deactivated -= Window_Deactivated;
+            _window.Deactivated -= Window_Deactivated;
+            _window = null;
         }
 
         CloseContextMenu();
