@@ -9,12 +9,14 @@ public static class TextBoxAutoSelect {
         "IsEnabled", typeof(bool), typeof(TextBoxAutoSelect), new PropertyMetadata(default(bool), PropertyChangedCallback));
 
     /// <summary>
-    /// Runs on every value change, including a change to false, so the Loaded handler is added even
-    /// when the property is being turned off.
+    /// Runs on every value change, including a change to false, so the Loaded handler is added only
+    /// when the property is turned on and removed when it is turned off.
     /// </summary>
     private static void PropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e) {
         if (d is Control control) {
-            control.Loaded += Handler;
+            control.Loaded -= Handler;
+            if ((bool) e.NewValue)
+                control.Loaded += Handler;
         }
     }
 
