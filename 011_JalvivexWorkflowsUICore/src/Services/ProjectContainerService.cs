@@ -396,10 +396,11 @@ public class ProjectContainerService : IProjectContainerService, IDisposable
             projectDataContainer.Tags = tags.ToList();
         }
         
-        Compile(nodesToStore, connectionsToStore, workflow);
+        var compiledWorkflow = Compile(nodesToStore, connectionsToStore, workflow);
         
-        var assemblyFolders = DetermineRelevantWorkflowAssemblies(workflow)
+        var assemblyFolders = DetermineRelevantWorkflowAssemblies(compiledWorkflow)
             .Select(x => Path.GetDirectoryName(x.Location))
+            .Where(x => !string.IsNullOrEmpty(x))
             .Where(x => 
                 !x.Contains(".nuget") && 
                 !x.Contains(".packages") && 
