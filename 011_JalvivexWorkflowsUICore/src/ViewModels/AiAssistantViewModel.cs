@@ -430,6 +430,8 @@ public sealed class AiAssistantViewModel : ObservableObject
         catch (Exception ex)
         {
             Messages.Add(new AiChatEntryViewModel(AiChatRole.System, "Provider error: " + ex.Message));
+            _cancellation?.Dispose();
+            _cancellation = null;
             IsBusy = false;
             return;
         }
@@ -711,6 +713,7 @@ public sealed class AiAssistantViewModel : ObservableObject
             return;
         }
 
+        var wasBusy = IsBusy;
         IsBusy = true;
         Status = "Pushing workflow to '" + hostViewModel.SelectedHost?.Name + "'…";
 
@@ -737,7 +740,7 @@ public sealed class AiAssistantViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            IsBusy = wasBusy;
         }
     }
 
@@ -760,6 +763,7 @@ public sealed class AiAssistantViewModel : ObservableObject
             }
             else
             {
+                var wasBusy = IsBusy;
                 IsBusy = true;
 
                 try
@@ -800,7 +804,7 @@ public sealed class AiAssistantViewModel : ObservableObject
                 }
                 finally
                 {
-                    IsBusy = false;
+                    IsBusy = wasBusy;
                 }
             }
         }
