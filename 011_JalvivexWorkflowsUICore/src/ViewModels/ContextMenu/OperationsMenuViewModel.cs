@@ -116,7 +116,7 @@ namespace Jalvivex.Workflows.UI.Core.ViewModels.ContextMenu
                 SetField(ref _searchText, value);
                 // Every change rebuilds all groups. Close setting this to null also triggers a
                 // rebuild.
-                UpdateTaskList();
+                UpdateTaskList(Connector);
             }
         }
 
