@@ -68,6 +68,7 @@ namespace Jalvivex.Workflows.UI.Core.ViewModels
         private readonly RecentFilesService _recentFilesService;
         private int _taskCatalogVersion;
         private readonly string _baseTitle;
+        private bool _saveFilePicked;
 
         public IWorkflow GetWorkflow() => _runtime.Current;
 
@@ -966,6 +967,10 @@ namespace Jalvivex.Workflows.UI.Core.ViewModels
         {
             var previousFileName = FileName;
             PickSaveFile();
+            if (!_saveFilePicked)
+            {
+                return;
+            }
 
             // Picking a different destination disassociates the workflow from its former host,
             // so the next save asks for a file instead of writing back to the host.
@@ -1021,7 +1026,8 @@ namespace Jalvivex.Workflows.UI.Core.ViewModels
                 RestoreDirectory = true
             };
 
-            if (saveFileDialog.ShowDialog() == true)
+            _saveFilePicked = saveFileDialog.ShowDialog() == true;
+            if (_saveFilePicked)
             {
                 FileName = saveFileDialog.FileName;
             }
