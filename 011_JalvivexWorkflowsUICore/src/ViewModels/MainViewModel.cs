@@ -133,7 +133,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 		EditorViewModel.CreateAvailableTasksAndTriggers(assemblies);
 	}
 
-	private void LoadVsProject()
+	private async void LoadVsProject()
 	{
 		try
 		{
@@ -144,10 +144,9 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 				RestoreDirectory = true
 			};
 
-			// The task is not awaited, so failures after the first await never reach this catch
-			// block.
+			// The task is awaited, so failures during the load reach this catch block.
 			if (dialog.ShowDialog() == true)
-				LoadVisualStudioProjectAsync(dialog.FileName, CancellationToken.None);
+				await LoadVisualStudioProjectAsync(dialog.FileName, CancellationToken.None);
 		}
 		catch (Exception ex)
 		{
@@ -540,6 +539,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 		{
 			Application.Current.Dispatcher.InvokeAsync(() =>
 			{
+				if (_isDisposed) return;
 				var ev = args.Log;
 				// Example of a line: "[14:03:07.125] Loaded 3 assemblies". When an exception is
 				// present, " - message - Inner: inner message" is appended.
@@ -570,8 +570,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
 	public void Dispose()
 	{
-		// Safe to call more than once. Pane writes that are already queued on the dispatcher may
-		// still run after the collections are cleared.
+		// Safe to call more than once. Pane writes that are already queued on the dispatcher
+		// skip writing once _isDisposed is set.
 		if (_isDisposed) return;
 		_isDisposed = true;
 
