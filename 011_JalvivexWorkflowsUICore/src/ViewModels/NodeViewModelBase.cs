@@ -95,6 +95,12 @@ public abstract class NodeViewModelBase : ObservableObject
         {
             // The setter re-runs event wiring, colour, icon, tooltips and Update on every
             // assignment, so assigning a new task refreshes the whole node.
+            if (_taskInstance is not null)
+            {
+                _taskInstance.PropertyChanged -= TaskInstance_PropertyChanged;
+                _taskInstance.OnStateHasChanged -= TaskInstance_OnStateHasChanged;
+            }
+
             SetField(ref _taskInstance, value);
             SetupEvents();
         }
