@@ -128,13 +128,14 @@ public class PackageEditorViewModel : ObservableObject
               }).ToArray());
 
             var extensions = new ObservableCollection<JalvivexExtensionItem>();
+            var installed = Application.Current.Dispatcher.Invoke(() => Packages.ToList());
 
             // Installed packages are matched by name ignoring case, so only uninstalled extensions
             // are offered.
             foreach (var item in nugetPackages!)
             {
                 // Check if an extension is installed
-                if (Packages.Any(x => string.Equals(x.Name, item.Id, StringComparison.CurrentCultureIgnoreCase)))
+                if (installed.Any(x => string.Equals(x.Name, item.Id, StringComparison.CurrentCultureIgnoreCase)))
                 {
                     // Skip
                     continue;
@@ -183,13 +184,13 @@ public class PackageEditorViewModel : ObservableObject
                         var latest = a.Result.FirstOrDefault();
                         if (latest != null)
                         {
-                            // The result is matched to an installed package by its title, ignoring
-                            // case, not by its id.
-                            var existing = Packages.FirstOrDefault(x => string.Equals(x.Name, latest.Title, StringComparison.CurrentCultureIgnoreCase));
+                            // The result is matched to an installed package by its id, ignoring
+                            // case.
+                            var existing = Packages.FirstOrDefault(x => string.Equals(x.Name, latest.Identity.Id, StringComparison.CurrentCultureIgnoreCase));
                             if (existing != null)
                             {
+                                UpdatePackage(existing, latest.Identity.Id, latest.Identity.Version.ToString(), existing.Source);
                                 InstallPackage(existing);
-                                UpdatePackage(existing, latest.Title, latest.Identity.Version.ToString(), existing.Source);
                             }
                         }
                     }
