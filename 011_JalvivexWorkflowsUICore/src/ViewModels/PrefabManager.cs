@@ -65,8 +65,8 @@ public class PrefabManagerViewModel : ObservableObject
 
     private void UpdateItems()
     {
-        // Case-insensitive substring match on the file name; a null search text would throw here.
-        Items = new ObservableCollection<PrefabItem>(_allItems.Where(x => x != null && x.Name.ToLower().Contains(_searchText!.ToLower())));
+        // Case-insensitive substring match on the file name; a null search text matches everything.
+        Items = new ObservableCollection<PrefabItem>(_allItems.Where(x => x != null && (x.Name ?? string.Empty).ToLower().Contains((_searchText ?? string.Empty).ToLower())));
     }
 
     private void InsertPrefab()
@@ -236,6 +236,8 @@ public class PrefabItem : ObservableObject
         }
         catch (Exception ex)
         {
+            System.Diagnostics.Trace.TraceError($"Error renaming prefab '{FilePath}' to '{name}': {ex}");
+            OnPropertyChanged(nameof(Name));
         }
     }
 }
