@@ -63,9 +63,8 @@ namespace Jalvivex.Workflows.UI.Core.ViewModels
                 // Each subfolder calls Setup at once, so the whole tree below this root is read
                 // eagerly and recursively when it is built.
                 Subfolders = new ObservableCollection<UserDirectory>(items.Where(x => x.GetType().IsAssignableTo(typeof(IVirtualFileSystemNode))).Select(f => { var x = new UserDirectory() { VirtualFileItem = f, ServiceProvider = ServiceProvider }; x.Setup(EditorViewModel, _virtualFileSystem, f.ResourceIdentifier); x.FileSystem = virtualFileSystem; x.IsExpanded = true; return x; }));
-                // Folders with no direct workflow files are dropped, even when deeper folders hold
-                // some.
-                Subfolders = new ObservableCollection<UserDirectory>(Subfolders.Where(x => x.Files.Any()));
+                // Folders with no workflow files at any depth are dropped.
+                Subfolders = new ObservableCollection<UserDirectory>(Subfolders.Where(x => x.Items.Any()));
 
                 foreach (var folder in Subfolders)
                 {
@@ -78,7 +77,10 @@ namespace Jalvivex.Workflows.UI.Core.ViewModels
                     Items.Add(file);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Trace.TraceError($"Failed to list directory '{_rootResourceIdentifier}': {ex}");
+            }
         }
     }
 
