@@ -84,10 +84,13 @@ public class ScreenCaptureSelectorViewModel : ObservableObject
         // Only processes with a main window handle are listed, so console and background processes
         // never appear as capture targets; the list is sorted by process name and not refreshed
         // after construction.
-        Processes = new ObservableCollection<Process>(from x in Process.GetProcesses()
+        var allProcesses = Process.GetProcesses();
+        Processes = new ObservableCollection<Process>(from x in allProcesses
             where x.MainWindowHandle != IntPtr.Zero
             orderby x.ProcessName
             select x);
+        foreach (var process in allProcesses.Except(Processes))
+            process.Dispose();
     }
 
     /// <summary>
