@@ -77,7 +77,7 @@ public sealed partial class App : Application
             // pre-load generated libraries directly from a Visual Studio project folder.
             // We resolve the first \".csproj\" in that folder, read its output assembly metadata,
             // and use it as the initial dynamic assembly/service bootstrap source.
-            if (string.IsNullOrWhiteSpace(boostrapperPath) && !string.IsNullOrWhiteSpace(vsprojectpath))
+            if (string.IsNullOrWhiteSpace(boostrapperPath) && !string.IsNullOrWhiteSpace(vsprojectpath) && Directory.Exists(vsprojectpath))
             {
                 // Only the top folder is searched and the first .csproj is taken. When several
                 // projects sit there, which one wins depends on the order Directory.GetFiles
@@ -293,7 +293,7 @@ public sealed partial class App : Application
                     Console.WriteLine($"No project found at the given path: {visualStudioProjectPath}");
                 }
             }
-        });
+        }).ContinueWith(t => Console.WriteLine($"Startup loading failed: {t.Exception}"), TaskContinuationOptions.OnlyOnFaulted);
     }
 
     /// <summary>
