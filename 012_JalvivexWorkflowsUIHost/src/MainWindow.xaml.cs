@@ -231,6 +231,7 @@ public sealed partial class MainWindow
         // immediately. Each state change repeats it.
         Width += 1;
         UpdateLayout();
+        Width -= 1;
     }
 
     /// <summary>
