@@ -163,7 +163,20 @@ internal static class Program
                 }
             });
 
-        WithRetry($"install {targetPath}", () => File.Copy(stagedSourcePath, targetPath, overwrite: true));
+        try
+        {
+            WithRetry($"install {targetPath}", () => File.Copy(stagedSourcePath, targetPath, overwrite: true));
+        }
+        catch
+        {
+            // Put the original back, since this file is not yet in the applied list.
+            if (File.Exists(backupPath))
+            {
+                WithRetry($"restore {targetPath}", () => File.Move(backupPath, targetPath, overwrite: true));
+            }
+
+            throw;
+        }
     }
 
     private static void WithRetry(string what, Action action, int attempts = 6, int delayMs = 300)
