@@ -68,9 +68,10 @@ namespace Jalvivex.Workflows.Triggers
                         // created at the same moment do not share a sequence.
                         var random = new Random(Guid.NewGuid().GetHashCode());
                         // Random.Next excludes the upper bound, so with Interval 1000 and
-                        // Tolerance 200 the delay lies in 800..1199 ms. A negative result makes
-                        // Task.Delay throw, and that error is rethrown and ends the loop.
-                        int rnd = Tolerance == 0 ? Interval : random.Next(Interval - Tolerance, Interval + Tolerance);
+                        // Tolerance 200 the delay lies in 800..1199 ms. A negative tolerance or
+                        // draw counts as 0, as in WaitTask.
+                        var tolerance = Math.Max(0, Tolerance);
+                        int rnd = Math.Max(0, tolerance == 0 ? Interval : random.Next(Interval - tolerance, Interval + tolerance));
                         await Task.Delay(rnd, CancellationToken);
 
                         // A stop may arrive during the delay, so the flag is checked again before
