@@ -55,6 +55,7 @@ public class TaskTests
             Set("root", root),
             new CombinePathTask { CustomInputVariableName = "root", PathPart = "in", CustomOutputVariableName = "combined" },
             new GetFileNameTask { FilePath = source, CustomOutputVariableName = "name" },
+            new ReplaceFilePathTask { NewPath = copy, CustomInputVariableName = "name", CustomOutputVariableName = "moved" },
             new GetDirectoryNameTask { SourcePath = source, CustomOutputVariableName = "dir" },
             new DeleteFileTask { FilePath = source },
             new FileExistsTask { FilePath = source, CustomOutputVariableName = "existsAfterDelete" },
@@ -66,6 +67,7 @@ public class TaskTests
         Assert.Equal([Path.Combine(copy, "a.txt")], ((IEnumerable<FileInfo>)result["files"]).Select(f => f.FullName));
         Assert.Equal(Path.Combine(root, "in"), result["combined"]);
         Assert.Equal("a.txt", result["name"]);
+        Assert.Equal(Path.Combine(copy, "a.txt"), ((FileInfo)result["moved"]).FullName);
         Assert.Equal(Path.Combine(root, "in"), result["dir"]);
         Assert.Equal(false, result["existsAfterDelete"]);
         Assert.Equal(false, result["copyExists"]);
@@ -129,6 +131,9 @@ public class TaskTests
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Run(new ThrowExceptionTask { Message = "stop here" }, Set("never", "x")));
 
         Assert.Contains("stop here", error.Message);
+        var loop = await Scope(new ForEachTask { Expression = "=new[] { 1, 2 }", AsParallel = true }, new ThrowExceptionTask { Message = "in an item" });
+        var parallel = await Assert.ThrowsAsync<InvalidOperationException>(() => Run(loop, Set("never", "x")));
+        Assert.Contains("in an item", parallel.Message);
     }
 
     /// <summary>Notes what a variable holds each time it runs.</summary>
@@ -155,6 +160,7 @@ public class TaskTests
         var taken = new RecordTask("flag");
         var skipped = new RecordTask("flag");
         var items = new RecordTask("item");
+        var shared = new RecordTask("item");
         var merged = new RecordTask("flag");
         var left = new RecordTask("flag");
         var right = new RecordTask("flag");
@@ -173,6 +179,7 @@ public class TaskTests
             await Scope(new ConditionalScope { Condition = "=!flag" }, skipped),
             await Scope(new LoopTask { Expression = "=n < 3", DoNotCreateIsolatedVariableScope = true }, Set("n", "=n + 1")),
             await Scope(new ForEachTask { Expression = "=new[] { 1, 2, 3 }", ElementVariableName = "item" }, items),
+            await Scope(new ForEachTask { Expression = "=new[] { 4, 5 }", ElementVariableName = "item", DoNotCreateIsolatedVariableScope = true }, shared),
             new WaitTask { Interval = 10 },
             new GetDateTimeTask { Format = "yyyy", CustomOutputVariableName = "year" },
             split);
@@ -181,6 +188,7 @@ public class TaskTests
         Assert.Empty(skipped.Seen);
         Assert.Equal(3, result["n"]);
         Assert.Equal([1, 2, 3], items.Seen);
+        Assert.Equal([4, 5], shared.Seen);
         Assert.Equal(DateTimeOffset.Now.Year.ToString(), result["year"]);
         Assert.Single(left.Seen);
         Assert.Single(right.Seen);
@@ -194,13 +202,13 @@ public class TaskTests
         var changed = new RecordTask("value");
         var throttled = new RecordTask("value");
 
-        foreach (var value in new[] { "a", "a", "b" })
+        foreach (var value in new[] { "a", "a", "-", "-", "b" })
             await Run(
                 Set("value", value),
-                await Scope(new ChangeDetectedScope { StateValue = "=value", PersistenceIdentifier = "changes", DropPath = drop }, changed),
+                await Scope(new ChangeDetectedScope { StateValue = "=value == \"-\" ? null : value", PersistenceIdentifier = "changes", DropPath = drop }, changed),
                 await Scope(new TimeThrottledScope { Interval = TimeSpan.FromHours(1), PersistenceIdentifier = "throttle", DropPath = drop }, throttled));
 
-        Assert.Equal(["a", "b"], changed.Seen);
+        Assert.Equal(["a", "-", "b"], changed.Seen);
         Assert.Equal(["a"], throttled.Seen);
     }
 
@@ -244,6 +252,7 @@ public class TaskTests
             new ExecuteScriptTask { Script = "return DataContext.greeting + Path.GetFileName(new[] { \"b\", \"a/!\" }.Where(x => x.Contains('/')).First());", CustomOutputVariableName = "script" },
             new ResolveTypeTask { TypeName = "System.Text.StringBuilder", CustomOutputVariableName = "type" },
             new ShellExecuteTask { FileName = "sh", Arguments = "-c \"echo out; exit 3\"", RedirectConsoleOutput = true, CustomOutputVariableName = "shell" },
+            new ShellExecuteTask { FileName = "sleep", Arguments = "1", WaitForExit = false, CustomOutputVariableName = "started" },
             new GetProcessesTask { ProcessName = self.ProcessName, CustomOutputVariableName = "processes" },
             new SelectProcessTask { ProcessName = self.Id.ToString(), AutoDispose = false, CustomOutputVariableName = "selected" },
             new DebugOutputTask { Message = "=greeting" },
@@ -257,6 +266,7 @@ public class TaskTests
         Assert.Equal(typeof(StringBuilder), result["type"]);
         var shell = (ProcessExecutionResult)result["shell"];
         Assert.Equal((3, "out\n", false), (shell.ExitCode, shell.Output, shell.IsSuccess));
+        Assert.False(((ProcessExecutionResult)result["started"]).IsSuccess);
         Assert.Contains(((IEnumerable<System.Diagnostics.Process>)result["processes"]), p => p.Id == self.Id);
         Assert.Equal(self.Id, ((System.Diagnostics.Process)result["selected"]).Id);
         Assert.False(stream.CanRead);
@@ -287,7 +297,7 @@ public class TaskTests
                 var authorization = context.Request.Headers["Authorization"];
                 var reply = context.Request.Url!.AbsolutePath switch
                 {
-                    "/.well-known/openid-configuration" => $"{{\"token_endpoint\":\"{root}token\"}}",
+                    "/tenant/.well-known/openid-configuration" => $"{{\"token_endpoint\":\"{root}token\"}}",
                     "/token" when body.Contains("client_secret=secret") && body.Contains("scope=read") => "{\"access_token\":\"T1\"}",
                     "/file" when authorization is "Bearer T1" or "Basic dXNlcjpwdw==" => "content",
                     _ => null
@@ -309,7 +319,7 @@ public class TaskTests
         var result = await Run(
             new DownloadFileTask { Url = root + "file", UserName = "user", Password = "pw", CustomOutputVariableName = "basic" },
             new DownloadFileTask { Url = root + "file", ContinueOnError = true, CustomOutputVariableName = "refused" },
-            new CreateAuthenticationHeadersTask { Authority = root, ClientId = "id", ClientSecret = "secret", Scopes = "read" },
+            new CreateAuthenticationHeadersTask { Authority = root + "tenant", ClientId = "id", ClientSecret = "secret", Scopes = "read" },
             new DownloadFileTask { Url = root + "file", CustomOutputVariableName = "bearer" },
             new GetTasksErrorStateTask { CustomOutputVariableName = "flagged" });
 
@@ -380,9 +390,11 @@ public class TaskTests
     [Fact]
     public async Task CronTriggerFiresOnItsSchedule()
     {
+        var other = RunUntilFired(new CronTrigger { CronExpression = "* * * * * ? *", CustomOutputVariableName = "fired" }, 2);
         var record = await RunUntilFired(new CronTrigger { CronExpression = "* * * * * ? *", CustomOutputVariableName = "fired" }, 2);
 
         Assert.True(record.Seen.Count >= 2);
+        Assert.True((await other).Seen.Count >= 2);
         Assert.All(record.Seen, seen => Assert.IsType<DateTimeOffset>(seen));
     }
 
