@@ -92,12 +92,12 @@ namespace Jalvivex.Workflows.Tasks
             }
 
             // Let's see if we can find the type by name
-            var assemlies = AppDomain.CurrentDomain.GetAssemblies();
+            var assemblies = AppDomain.CurrentDomain.GetAssemblies();
 
             // Assemblies are visited in the order the app domain returns them, and the first hit
             // ends the search, so a name present in two assemblies yields whichever assembly comes
             // first.
-            foreach (var assembly in assemlies)
+            foreach (var assembly in assemblies)
             {
                 type = assembly.GetType(qualifiedName);
                 if (type != null)
@@ -156,11 +156,11 @@ namespace Jalvivex.Workflows.Tasks
                     return resolvedType;
                 }
                 // Let's see if we can find the type by name
-                var assemlies = AppDomain.CurrentDomain.GetAssemblies();
+                var assemblies = AppDomain.CurrentDomain.GetAssemblies();
                 // This route skips assembly.GetType and compares only short names,
                 // case-insensitively, so a namespace-qualified name that Type.GetType did not find
                 // does not match here.
-                foreach (var assembly in assemlies)
+                foreach (var assembly in assemblies)
                 {
                     var types = assembly.GetTypes();
                     foreach (var tpe in types)

@@ -60,7 +60,7 @@ public sealed partial class App : Application
 
         var managedHostBoostrapper = new ManagedHostBuilder();
 
-        string boostrapperPath = string.Empty;
+        string bootstrapperPath = string.Empty;
         string boostrapperPathPattern = string.Empty;
         string vsprojectpath = string.Empty;
         StringLoggerSink loggerSink = new();
@@ -69,7 +69,7 @@ public sealed partial class App : Application
         // and Build needs the bootstrap path and pattern as arguments.
         managedHostBoostrapper.PrepareConfiguration(c =>
         {
-            boostrapperPath = c.GetValue<string>("bootstrapFrom");
+            bootstrapperPath = c.GetValue<string>("bootstrapFrom");
             boostrapperPathPattern = c.GetValue<string>("bootstrapFromPattern");
             vsprojectpath = ResolveDirectoryPath(c.GetValue<string>("vsprojectpath"));
 
@@ -77,7 +77,7 @@ public sealed partial class App : Application
             // pre-load generated libraries directly from a Visual Studio project folder.
             // We resolve the first \".csproj\" in that folder, read its output assembly metadata,
             // and use it as the initial dynamic assembly/service bootstrap source.
-            if (string.IsNullOrWhiteSpace(boostrapperPath) && !string.IsNullOrWhiteSpace(vsprojectpath) && Directory.Exists(vsprojectpath))
+            if (string.IsNullOrWhiteSpace(bootstrapperPath) && !string.IsNullOrWhiteSpace(vsprojectpath) && Directory.Exists(vsprojectpath))
             {
                 // Only the top folder is searched and the first .csproj is taken. When several
                 // projects sit there, which one wins depends on the order Directory.GetFiles
@@ -88,7 +88,7 @@ public sealed partial class App : Application
                     // The configuration callback is synchronous, so the project file is read by
                     // blocking on the task.
                     var projectInformation = new VisualStudioProjectService().ReadAsync(vsProjectEntry, CancellationToken.None).GetAwaiter().GetResult();
-                    boostrapperPath = projectInformation.OutputPath;
+                    bootstrapperPath = projectInformation.OutputPath;
                     // The pattern restricts loading to assemblies whose file names start with the
                     // project name, e.g. "MyFlows*.dll".
                     boostrapperPathPattern = projectInformation.Name + "*.dll";
@@ -109,7 +109,7 @@ public sealed partial class App : Application
         // Whitespace-only patterns fall back to "*.dll", so every assembly in the bootstrap path
         // is picked up.
         _host = managedHostBoostrapper.Build(
-            [boostrapperPath],
+            [bootstrapperPath],
             string.IsNullOrWhiteSpace(boostrapperPathPattern) ? "*.dll" : boostrapperPathPattern,
             builder =>
             {
