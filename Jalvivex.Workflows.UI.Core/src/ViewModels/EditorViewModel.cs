@@ -68,7 +68,6 @@ namespace Jalvivex.Workflows.UI.Core.ViewModels
         private readonly RecentFilesService _recentFilesService;
         private int _taskCatalogVersion;
         private readonly string _baseTitle;
-        private bool _saveFilePicked;
 
         public IWorkflow GetWorkflow() => _runtime.Current;
 
@@ -966,8 +965,7 @@ namespace Jalvivex.Workflows.UI.Core.ViewModels
         private void SaveAsWorkflow()
         {
             var previousFileName = FileName;
-            PickSaveFile();
-            if (!_saveFilePicked)
+            if (!PickSaveFile())
             {
                 return;
             }
@@ -1017,7 +1015,7 @@ namespace Jalvivex.Workflows.UI.Core.ViewModels
             service.UpdateAsync(source.Host, source.Workflow); // fire & forget with realtime state updated
         }
 
-        private void PickSaveFile()
+        private bool PickSaveFile()
         {
             SaveFileDialog saveFileDialog = new()
             {
@@ -1026,11 +1024,13 @@ namespace Jalvivex.Workflows.UI.Core.ViewModels
                 RestoreDirectory = true
             };
 
-            _saveFilePicked = saveFileDialog.ShowDialog() == true;
-            if (_saveFilePicked)
+            var picked = saveFileDialog.ShowDialog() == true;
+            if (picked)
             {
                 FileName = saveFileDialog.FileName;
             }
+
+            return picked;
         }
 
         /// <summary>
