@@ -81,23 +81,11 @@ namespace Jalvivex.Workflows.Triggers
                 {
                     TriggerAsynchronously(avoidResetStates, context);
                 }
-                else
+                else if (!TriggerSynchronously(avoidResetStates, context))
                 {
-                    skipped = !Monitor.TryEnter(_lock);
-                    if (skipped)
-                    {
-                        Logger.LogDebug("{Trigger} is already executing -> Skipping", this);
-                        return;
-                    }
-
-                    try
-                    {
-                        TriggerSynchronously(avoidResetStates, context);
-                    }
-                    finally
-                    {
-                        Monitor.Exit(_lock);
-                    }
+                    // Another firing still runs: it raises the completion and clears IsRunning.
+                    skipped = true;
+                    return;
                 }
 
                 // Raise an event that the trigger has been completed
@@ -186,13 +174,14 @@ namespace Jalvivex.Workflows.Triggers
             }, CancellationToken);
         }
 
-        private void TriggerSynchronously(bool avoidResetStates, IWorkflowDataContext context)
+        /// <returns>False when another firing holds the lock and this one is skipped.</returns>
+        private bool TriggerSynchronously(bool avoidResetStates, IWorkflowDataContext context)
         {
             // Use Monitor.TryEnter instead of lock to check if the thread can enter immediately
             if (!Monitor.TryEnter(_lock))
             {
                 Logger.LogDebug("{Trigger} is already executing -> Skipping", this);
-                return;
+                return false;
             }
             
             try
@@ -206,6 +195,7 @@ namespace Jalvivex.Workflows.Triggers
                 // Wait throws OperationCanceledException on cancellation and AggregateException on
                 // failure; both reach HandleTriggerException through Trigger.
                 ExecuteTriggerAsync(context).Wait(CancellationToken);
+                return true;
             }
             finally
             {
