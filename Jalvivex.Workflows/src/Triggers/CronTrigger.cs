@@ -184,25 +184,18 @@ internal sealed class CronTriggerJob : IJob
 {
     public Task Execute(IJobExecutionContext context)
     {
-        try
+        // When the task entry is missing or of another type, the job does nothing.
+        if (context?.Scheduler?.Context?.Get("task") is CronTrigger cronTrigger)
         {
-            // When the task entry is missing or of another type, the job does nothing.
-            if (context?.Scheduler?.Context?.Get("task") is CronTrigger cronTrigger)
-            {
-                // Without a stored context, the trigger falls back to its own GetContext.
-                if (context.Scheduler.Context.Get("workflowcontext") is IWorkflowDataContext ctx)
-                    cronTrigger.Trigger(false, ctx);
-                else
-                    cronTrigger.Trigger(false);
-            }
-        }
-        catch (Exception)
-        {
-            // Rethrown so Quartz logs the error for this firing
-            throw;
+            // Without a stored context, the trigger falls back to its own GetContext.
+            if (context.Scheduler.Context.Get("workflowcontext") is IWorkflowDataContext ctx)
+                cronTrigger.Trigger(false, ctx);
+            else
+                cronTrigger.Trigger(false);
         }
 
-        // A failed firing is reported to Quartz and leaves the schedule running.
+        // An exception thrown above reaches Quartz, which logs the failed firing and leaves the
+        // schedule running.
         return Task.CompletedTask;
     }
 }
