@@ -131,13 +131,9 @@ namespace Jalvivex.Workflows.Tasks
                 var parent = context;
                 context = context.Clone();
                 context.Set(parent, "_parent");
-
-                if (scopedContext != null)
-                {
-                    context.MergeFrom(scopedContext);
-                }
             }
-            else if (scopedContext != null)
+
+            if (scopedContext != null)
             {
                 context.MergeFrom(scopedContext);
             }
