@@ -196,11 +196,7 @@ public class NugetPackageServiceAdvanced : INugetPackageService
             metadataList = await GetPackageMetadataAsync(metadataResource, packageId, noCache: true, cancellationToken);
             if (!metadataList.Any())
             {
-                using SourceCacheContext prereleaseCache = new() { NoCache = true, DirectDownload = true };
-                IEnumerable<IPackageSearchMetadata>? prereleaseMetadata = await metadataResource.GetMetadataAsync(
-                    packageId, includePrerelease: true, includeUnlisted: false, prereleaseCache,
-                    NullLogger.Instance, cancellationToken);
-                metadataList = prereleaseMetadata?.ToList() ?? new List<IPackageSearchMetadata>();
+                metadataList = await GetPackageMetadataAsync(metadataResource, packageId, noCache: true, cancellationToken, includePrerelease: true);
             }
         }
 
@@ -289,14 +285,15 @@ public class NugetPackageServiceAdvanced : INugetPackageService
     /// Fetches package metadata, optionally bypassing the repository cache.
     /// </summary>
     private static async Task<List<IPackageSearchMetadata>> GetPackageMetadataAsync(
-        PackageMetadataResource metadataResource, string packageId, bool noCache, CancellationToken cancellationToken)
+        PackageMetadataResource metadataResource, string packageId, bool noCache, CancellationToken cancellationToken,
+        bool includePrerelease = false)
     {
         using SourceCacheContext cacheContext = new();
         cacheContext.NoCache = noCache;
         cacheContext.DirectDownload = noCache;
 
         IEnumerable<IPackageSearchMetadata>? metadata = await metadataResource.GetMetadataAsync(
-            packageId, includePrerelease: false, includeUnlisted: false, cacheContext,
+            packageId, includePrerelease, includeUnlisted: false, cacheContext,
             NullLogger.Instance, cancellationToken);
 
         return metadata?.ToList() ?? new List<IPackageSearchMetadata>();
