@@ -215,9 +215,9 @@ namespace Jalvivex.Workflows.Tasks
             }
             catch (Exception)
             {
-                // Any exception during selection ends the task with true, and the child tasks are
-                // not run; the finally block still runs first.
-                return true;
+                // Any exception during selection is rethrown, so the task fails under its own
+                // retry and ContinueOnError settings; the finally block still runs first.
+                throw;
             }
             finally
             {
