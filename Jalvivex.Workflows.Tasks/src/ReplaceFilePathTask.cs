@@ -75,8 +75,8 @@ namespace Jalvivex.Workflows.Tasks
                 ResolveExpression<string>(true)
             );
             // Path.Combine places the file name under the resolved New Path; for example, a folder
-            // D:\out and a name a.txt give D:\out\a.txt.
-            var newFile = Path.Combine(ResolveExpression<string>(true), name);
+            // D:\out and a name a.txt give D:\out\a.txt. An empty New Path leaves the bare name.
+            var newFile = Path.Combine(ResolveExpression<string>(true) ?? String.Empty, name);
 
             // Set the outputs
             SetOutput(context, newFile);

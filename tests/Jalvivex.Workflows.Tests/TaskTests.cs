@@ -56,6 +56,7 @@ public class TaskTests
             new CombinePathTask { CustomInputVariableName = "root", PathPart = "in", CustomOutputVariableName = "combined" },
             new GetFileNameTask { FilePath = source, CustomOutputVariableName = "name" },
             new ReplaceFilePathTask { NewPath = copy, CustomInputVariableName = "name", CustomOutputVariableName = "moved" },
+            new ReplaceFilePathTask { CustomInputVariableName = "name", CustomOutputVariableName = "bare" },
             new GetDirectoryNameTask { SourcePath = source, CustomOutputVariableName = "dir" },
             new DeleteFileTask { FilePath = source },
             new FileExistsTask { FilePath = source, CustomOutputVariableName = "existsAfterDelete" },
@@ -68,6 +69,7 @@ public class TaskTests
         Assert.Equal(Path.Combine(root, "in"), result["combined"]);
         Assert.Equal("a.txt", result["name"]);
         Assert.Equal(Path.Combine(copy, "a.txt"), ((FileInfo)result["moved"]).FullName);
+        Assert.Equal(Path.GetFullPath("a.txt"), ((FileInfo)result["bare"]).FullName);
         Assert.Equal(Path.Combine(root, "in"), result["dir"]);
         Assert.Equal(false, result["existsAfterDelete"]);
         Assert.Equal(false, result["copyExists"]);
@@ -269,6 +271,8 @@ public class TaskTests
         Assert.False(((ProcessExecutionResult)result["started"]).IsSuccess);
         Assert.Contains(((IEnumerable<System.Diagnostics.Process>)result["processes"]), p => p.Id == self.Id);
         Assert.Equal(self.Id, ((System.Diagnostics.Process)result["selected"]).Id);
+        var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => Run(new SelectProcessTask { ProcessName = int.MaxValue.ToString() }, Set("never", "x")));
+        Assert.IsType<ArgumentException>(missing.InnerException);
         Assert.False(stream.CanRead);
         Assert.Equal(AppContext.BaseDirectory, result["appDir"]);
     }
