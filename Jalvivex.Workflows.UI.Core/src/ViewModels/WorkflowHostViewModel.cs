@@ -555,8 +555,11 @@ namespace Jalvivex.Workflows.UI.Core.ViewModels
                     Nodes.Add(node);
 
                 // A refreshed instance is a different object, so this assignment also reloads the
-                // edit fields from the fresh values.
+                // edit fields from the fresh values, except on a silent refresh while edits are
+                // pending, which keeps them.
+                _suppressOptionReload = silent && HasOptionChanges;
                 SelectedWorkflow = Workflows.FirstOrDefault(x => x.Id == selectedId);
+                _suppressOptionReload = false;
 
                 LastRefreshed = DateTimeOffset.Now;
 
