@@ -54,13 +54,14 @@ public static class GraphStore
             graph.Nodes.Add(data);
         }
 
-        // InputNodeId is the node the link's data comes from, as CreateConnection records it.
+        // The node ids are stored as CreateConnection records them: InputNodeId is the node the
+        // link's data comes from.
         foreach (var connection in calculator.Connections)
         {
             graph.Connections.Add(new ConnectionData
             {
-                InputNodeId = connection.Output.Operation.NodeId,
-                OutputNodeId = connection.Input.Operation.NodeId,
+                InputNodeId = connection.InputNodeId,
+                OutputNodeId = connection.OutputNodeId,
                 OutputConnectorIndex = connection.Output.Operation.Output.IndexOf(connection.Output),
                 InputConnectorIndex = connection.Input.Operation.Input.IndexOf(connection.Input)
             });
